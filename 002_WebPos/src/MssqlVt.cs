@@ -153,7 +153,7 @@ namespace WebPos
         }
 
         // ---- IVt implementation ----
-        public List<Dictionary<string, object>> All(string sql, object[] a) { return Query(TSql.Dml(sql), a); }
+        public List<Dictionary<string, object>> All(string sql, params object[] a) { return Query(TSql.Dml(sql), a); }
         public void Run(string sql, object[] a) { object eid; NonQuery(WrapIdentity(sql, TSql.Dml(sql), out eid, a), a); }
         public long Insert(string sql, object[] a)
         {

@@ -164,6 +164,21 @@ CREATE TABLE IF NOT EXISTS audit(id INTEGER PRIMARY KEY, date TEXT, user TEXT, a
         }
     }
 
+    /// <summary>Kiracı/master veritabanı arayüzü (SQLite ya da MSSQL).</summary>
+    public interface IVt : IDisposable
+    {
+        bool Mssql { get; }
+        string Describe { get; }
+        List<Dictionary<string, object>> All(string sql, params object[] a);
+        void Run(string sql, params object[] a);
+        long Insert(string sql, params object[] a);
+        void Exec(string script);
+        T Tx<T>(Func<T> f);
+        int UserVersion { get; set; }
+        void Upsert(string table, string[] keys, string[] cols, object[] vals, bool ignore);
+        List<string> Tables();
+    }
+
     /// <summary>SQLite (ham ADO.NET) kiracı veritabanı.</summary>
     public class SqliteVt : IVt, IDisposable
     {

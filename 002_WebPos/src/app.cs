@@ -26,7 +26,7 @@ namespace WebPos
 
         public static void Start()
         {
-            Root = Path.GetFullPath(Program.Opt("root") ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
+            Root = Path.GetFullPath(Program.Opt("root") ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
             string pd = Environment.GetEnvironmentVariable("PROGRAMDATA") ?? Root;
             DataDir = Path.GetFullPath(Program.Opt("data") ?? Path.Combine(pd, "MimeroPOS", "WebPOS"));
             Directory.CreateDirectory(DataDir);

@@ -548,9 +548,9 @@ namespace WebPos
         {
             string pub = Path.Combine(Root, "public");
             string p;
-            try { p = Path.GetFullPath(Path.Combine(pub, Uri.UnescapeDataString(rel).Replace('/', '\\'))); }
+            try { p = Path.GetFullPath(Path.Combine(pub, Uri.UnescapeDataString(rel).Replace('/', Path.DirectorySeparatorChar))); }
             catch { res.Text(400, "Geçersiz yol"); return; }
-            if (!p.StartsWith(pub + "\\", StringComparison.OrdinalIgnoreCase) || !File.Exists(p)) { res.Text(404, "Bulunamadı"); return; }
+            if (!p.StartsWith(pub + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(p)) { res.Text(404, "Bulunamadı"); return; }
             string ct;
             if (!Types.TryGetValue(Path.GetExtension(p), out ct)) ct = "application/octet-stream";
             res.Send(200, ct, File.ReadAllBytes(p), "no-cache");
