@@ -132,6 +132,8 @@ namespace WebPos
             foreach (var c in t.Calcs)
                 db.Run("INSERT INTO calculations(ticket_id,calc_type_id,name,method,amount,calc_amount,decrease,use_plain_sum,sort) VALUES(?,?,?,?,?,?,?,?,?)",
                     t.Id, c.TypeId, c.Name, c.Method, c.Amount, c.CalcAmount, c.Decrease ? 1 : 0, c.UsePlain ? 1 : 0, c.Sort);
+            var payKeep = t.Payments.Where(p => p.Id > 0).Select(p => (object)p.Id).ToList();
+            db.Run("DELETE FROM payments WHERE ticket_id=?" + (payKeep.Count > 0 ? " AND id NOT IN (" + string.Join(",", payKeep.Select(x => "?")) + ")" : ""), new object[] { t.Id }.Concat(payKeep).ToArray());
             foreach (var p in t.Payments.Where(x => x.Id == 0))
                 p.Id = db.Insert("INSERT INTO payments(ticket_id,payment_type_id,name,amount,tendered,date,user,wp_id) VALUES(?,?,?,?,?,?,?,?)", t.Id, p.TypeId, p.Name, p.Amount, p.Tendered, p.Date, p.User, t.WpId);
         }
@@ -275,12 +277,13 @@ namespace WebPos
                             long eid = (long)Num(op, "entityId");
                             var et = db.Get("SELECT id,name FROM entity_types WHERE id=?", typeId);
                             if (et == null) throw new PosError(400, "Varlık tipi yok.");
+                            bool had = t.Entities.Any(e => e.TypeId == typeId);
                             t.Entities.RemoveAll(e => e.TypeId == typeId);
                             if (eid > 0)
                             {
                                 var ent = db.Get("SELECT id,name,custom FROM entities WHERE id=? AND type_id=? AND active=1", eid, typeId);
                                 if (ent == null) throw new PosError(400, "Varlık bulunamadı.");
-                                if (t.Id > 0 && t.Entities.Count > 0 && t.Orders.Any(o2 => o2.Locked)) s.Need("move", "masa/varlık değiştirme");
+                                if (t.Id > 0 && had && t.Orders.Any(o2 => o2.Locked)) s.Need("move", "masa/varlık değiştirme");
                                 t.Entities.Add(new TEnt { TypeId = typeId, EntityId = eid, TypeName = S(et["name"]), Name = S(ent["name"]), Custom = S(ent["custom"]) });
                             }
                         }
@@ -419,7 +422,8 @@ namespace WebPos
                 if (t.Remaining <= 0.004 && t.Orders.Count > 0)
                 {
                     // kilitlenmemiş siparişler kilitlenir
-                    foreach (var o in t.Orders.Where(o => !o.Locked)) { o.Locked = true; o.OrderNumber = Math.Max(1, t.Orders.Max(y => y.OrderNumber) + 1); o.SetState("Status", "Submitted", ""); }
+                    int num = Math.Max(1, t.Orders.Max(y => y.OrderNumber) + 1);
+                    foreach (var o in t.Orders.Where(o => !o.Locked)) { o.Locked = true; o.OrderNumber = num; o.SetState("Status", "Submitted", ""); }
                     t.IsClosed = true; t.ClosedAt = Schema.Now();
                     t.SetState("Status", "Paid"); t.SetState("Hesap", "");
                 }

@@ -671,10 +671,10 @@ namespace WebPos
                 {
                     var cmd = P(p, "AutomationCommandName");
                     if (cmd.Length == 0) return;
+                    string cv = P(p, "Command Value").Length > 0 ? P(p, "Command Value") : P(p, "CommandValue");
                     // Komut adı ve değeriyle AutomationCommandExecuted olayı tetiklenir.
                     Fire(c, "AutomationCommandExecuted", J.Obj("AutomationCommandName", cmd,
-                        "CommandValue", P(p, "Command Value").Length > 0 ? P(p, "Command Value") : P(p, "CommandValue"),
-                        "Value", P(p, "CommandValue")));
+                        "CommandValue", cv, "Value", cv));
                     break;
                 }
                 case "ChangeTicketEntity":
@@ -760,6 +760,7 @@ namespace WebPos
                     existing.Method = Convert.ToInt32(ct["method"]);
                     existing.Amount = hasAmt ? (double)amt : Convert.ToDouble(ct["amount"]);
                     existing.Decrease = Convert.ToInt64(ct["decrease"]) == 1;
+                    existing.UsePlain = Convert.ToInt64(ct["use_plain_sum"]) == 1;
                     existing.Sort = Convert.ToInt32(ct["sort"]);
                     break;
                 }

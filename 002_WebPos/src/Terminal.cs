@@ -264,7 +264,7 @@ namespace WebPos
                     db.Run("DELETE FROM orders WHERE ticket_id=?", t.Id); db.Run("DELETE FROM ticket_entities WHERE ticket_id=?", t.Id);
                     db.Run("DELETE FROM calculations WHERE ticket_id=?", t.Id); db.Run("DELETE FROM tickets WHERE id=?", t.Id);
                     Adisyon.Audit(db, s, "Adisyon silindi", "#" + t.Number);
-                    return J.Obj("deleted", true);
+                    return J.Obj("deleted", true, "id", t.Id);
                 }
                 // A ticket number is drawn only when a new ticket is actually written, so empty or
                 // deleted drafts never use up a number.
@@ -335,10 +335,12 @@ namespace WebPos
                 if (Kural.SambaMode(s.T) && named != null)
                     Kural.Fire(c, "AutomationCommandExecuted", J.Obj("AutomationCommandName", J.S(named, "name"), "CommandValue", "", "Value", ""));
                 else
-                { d.T.SetState("Hesap", "İstendi"); c.UiAdd("print", "job", "Hesap", "ticketId", d.T.Id); toPrinter = true; }
+                { c.UiAdd("print", "job", "Hesap", "ticketId", d.T.Id); toPrinter = true; }
                 if (c.CloseRequested) return CloseDraft(d, c);
-                // Saved before printing so the printed bill comes from a stored ticket.
+                // Saved before printing so the printed bill comes from a stored ticket. Sending
+                // fresh orders clears Hesap, so the bill request is stored after them.
                 Persist(d, c);
+                if (toPrinter) { d.T.SetState("Hesap", "İstendi"); Persist(d, c); }
                 if (toPrinter && Yazici.Bill(s.T, d.T, s.UserName, false))
                     foreach (var x in c.Ui.Select(J.DD).Where(x => J.S(x, "type") == "print")) x["server"] = true;
             }
