@@ -253,7 +253,7 @@ namespace VelreNex {
         /// </summary>
         private static List<Dictionary<string, object>> Rows(Dictionary<string, object> tables, string name) {
             object raw; if (!tables.TryGetValue(name, out raw)) return new List<Dictionary<string, object>>();
-            var rows = raw as IEnumerable<object>;
+            var rows = raw as IEnumerable;
             return rows == null ? new List<Dictionary<string, object>>() : rows.OfType<Dictionary<string, object>>().ToList();
         }
         /// <summary>

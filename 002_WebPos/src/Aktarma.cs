@@ -207,11 +207,11 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
   }
   foreach(var kv in tables){
    var rows=J.L(kv.Value);if(rows==null)throw new PosError(400,"Tablo hatalı: "+kv.Key+" (liste değil).");
-   var ids=new HashSet<long>();var i=0;
+   var ids=new HashSet<string>();var i=0;
    foreach(var raw in rows){var r=J.D(raw);if(r==null)throw new PosError(400,"Tablo hatalı: "+kv.Key+" satırı "+i+".");
-    // Ids are read from "Id" or "id". Only positive ids must be unique within a table; 0 and
-    // negative ids may repeat.
-    if(r.ContainsKey("Id")||r.ContainsKey("id")){var id=L(r.ContainsKey("Id")?r["Id"]:r["id"]);if(id>0&&!ids.Add(id))throw new PosError(400,"Tablo hatalı: "+kv.Key+" tekrarlayan Id "+id+".");}i++;}}
+    // Ids are read from "Id" or "id". Only positive ids must be unique within a table (samba_cfg:
+    // within each tbl); 0 and negative ids may repeat.
+    if(r.ContainsKey("Id")||r.ContainsKey("id")){var id=L(r.ContainsKey("Id")?r["Id"]:r["id"]);if(id>0&&!ids.Add(S(J.Get(r,"tbl"))+"#"+id))throw new PosError(400,"Tablo hatalı: "+kv.Key+" tekrarlayan Id "+id+".");}i++;}}
   return tables;
  }
 
@@ -365,7 +365,7 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
   // Calculations are inserted by their Order value, not by Id.
   int ci=0;foreach(var c in calculations.OrderBy(r=>L(r["Order"]))){
    if(!ticketMap.TryGetValue(L(c["TicketId"]),out var ticketId))throw new PosError(400,"Satış geçmişinde bulunmayan adisyona bağlı hesaplama var.");
-   T.Run("INSERT INTO calculations(ticket_id,calc_type_id,name,method,amount,calc_amount,decrease,use_plain_sum,sort) VALUES(?,?,?,?,?,?,?,?,?)",ticketId,L(Field(c,"CalculationTypeId")),FieldString(c,"CalculationType","Name"),L(Field(c,"CalculationType")),D(Field(c,"Amount")),D(Field(c,"CalculationAmount")),B(Field(c,"DecreaseAmount"))?1:0,B(Field(c,"UsePlainSum"))?1:0,L(Field(c,"Order")));ci++;}
+   T.Run("INSERT INTO calculations(ticket_id,calc_type_id,name,method,amount,calc_amount,decrease,use_plain_sum,sort) VALUES(?,?,?,?,?,?,?,?,?)",ticketId,L(Field(c,"CalculationTypeId")),FieldString(c,"Name"),L(Field(c,"CalculationType")),D(Field(c,"Amount")),D(Field(c,"CalculationAmount")),B(Field(c,"DecreaseAmount"))?1:0,B(Field(c,"UsePlainSum"))?1:0,L(Field(c,"Order")));ci++;}
   int pi=0;foreach(var p in payments.OrderBy(r=>L(r["Id"]))){
    if(!ticketMap.TryGetValue(L(p["TicketId"]),out var ticketId))throw new PosError(400,"Satış geçmişinde bulunmayan adisyona bağlı ödeme var.");
    // The user name comes from the source Users table when the UserId is known, otherwise from the
@@ -464,6 +464,7 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
   var entityTypeMap=new Dictionary<long,long>();           // SambaPOS Entity_Type.Id -> bizim id
   var entityMap=new Dictionary<long,long>();               // SambaPOS Entity.Id -> bizim id
   var entityScreenMap=new Dictionary<long,long>();         // SambaPOS EntityScreen.Id -> bizim id
+  var currentAdmin=T.Get("SELECT name,pin FROM users WHERE id=?",s.UserId);
   T.Tx<int>(()=>{
    var open=T.Get("SELECT COUNT(*) AS n FROM tickets WHERE is_closed=0");
    if(L(open["n"])>0)throw new PosError(409,"Açık adisyonlar var ("+L(open["n"])+"). İçe aktarmadan önce kapatın.");
@@ -580,6 +581,9 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
      T.InsertIgnore("screen_entities",new[]{"screen_id","entity_id"},new[]{"screen_id","entity_id","sort"},id,ent,L(si["SortOrder"]));
     }
    }
+   // Panolar ekranlarına SambaPOS kimliğiyle bağlı; yeni ekran kimliklerine çevrilir.
+   if(Aktarma.TableSelected(selected,"Widgets"))foreach(var w in T.All("SELECT id,data FROM samba_cfg WHERE tbl='Widgets'")){var wd=J.DD(J.Parse(S(w["data"])));long ns;
+    if(entityScreenMap.TryGetValue(L(J.Get(wd,"EntityScreenId")),out ns)){wd["EntityScreenId"]=ns;T.Run("UPDATE samba_cfg SET data=? WHERE tbl='Widgets' AND id=?",J.Str(wd),w["id"]);}}
    foreach(var stateRow in Aktarma.Rows(tb,"EntityStateValues")){long ent;if(!entityMap.TryGetValue(L(stateRow["EntityId"]),out ent))continue;
     foreach(var item in J.LL(J.Parse(S(stateRow["EntityStates"])))){var ent2=J.DD(item);
      T.Upsert("entity_states",new[]{"entity_id","state_name"},new[]{"entity_id","state_name","state"},ent,J.S(ent2,"S"),J.S(ent2,"V"));}
@@ -612,8 +616,7 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
      T.Run("INSERT INTO calc_selectors(id,name,header,calc_types,sort) VALUES(?,?,?,?,?)",L(x["Id"]),S(x["Name"]),S(x["ButtonHeader"]).Length>0?S(x["ButtonHeader"]):S(x["Name"]),string.Join(",",m.Where(y=>L(y["CalculationSelector_Id"])==L(x["Id"])).Select(y=>L(y["CalculationType_Id"]))),L(x["SortOrder"]));
    sum["Hesaplama tipi"]=Aktarma.Rows(tb,"CalculationTypes").Count;}
    if(Aktarma.TableSelected(selected,"Users"))
-   {var currentAdmin=T.Get("SELECT name,pin FROM users WHERE id=?",s.UserId);
-    T.Run("DELETE FROM users");T.Run("DELETE FROM roles");
+   {T.Run("DELETE FROM users");T.Run("DELETE FROM roles");
     var map=new Dictionary<string,string>{
      {"MakePayment","pay"},{"MakeFastPayment","pay"},{"MakeDiscount","discount"},{"RoundPayment","discount"},
      {"ChangeTable","move"},{"MergeTickets","merge"},{"MoveOrders","move"},{"OpenWorkPeriods","workperiod"},
