@@ -172,7 +172,8 @@ namespace WebPos
                         o.Status = "Dinleniyor: " + o.Port + " (" + o.Baud + ", " + (o.Mode == "modem" ? "modem" : "Caller ID kutusu") + ")";
                         Log.Write("[sabithat] " + o.Tenant + ": " + o.Status);
                     }
-                    string chunk = o.Sp.ReadExisting();
+                    // Mono'da boş portta ReadExisting zaman aşımı atar; yalnız bekleyen veri okunur.
+                    string chunk = o.Sp.BytesToRead > 0 ? o.Sp.ReadExisting() : "";
                     if (chunk.Length > 0) { buf.Append(chunk); lastByte = DateTime.Now; }
                     string s = buf.ToString();
                     int i;
