@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using WebPos;
@@ -26,6 +27,19 @@ public class SunucuTests
         Assert.Contains("http://127.0.0.1:" + S.Port, File.ReadAllText(Directory.GetFiles(Path.Combine(S.Data, "logs"))[0]));
         Assert.Equal("Restoran", S.Ok(S.Get("/api/tenant?code=restoran", null))["name"]);
         Assert.Equal(404, S.Get("/api/tenant?code=yok", null).Status);
+    }
+
+    [Fact]
+    public void W3_ServisBaslatmaVeDurdurma()
+    {
+        // mono-service'in yaptığı çağrılar: OnStop (SIGTERM) ve OnStart.
+        var svc = new Svc();
+        Action<string> cagir = m => typeof(Svc).GetMethod(m, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(svc, m == "OnStart" ? new object[] { new string[0] } : null);
+        cagir("OnStop");
+        Assert.Equal(0, S.Get("/api/info", null).Status);
+        cagir("OnStart");
+        Assert.Equal(200, S.Get("/api/info", null).Status);
+        Assert.Equal(200, S.Post("/api/login", O("tenant", "restoran", "pin", "1234"), null).Status);
     }
 
     [Fact]
