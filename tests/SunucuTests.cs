@@ -50,6 +50,9 @@ public class SunucuTests
         Assert.StartsWith("text/html", y.Type);
         Assert.Contains("/api/login", y.Text);
         Assert.Equal(200, S.Get("/index.html", null).Status);
+        File.WriteAllText(Path.Combine(App.Root, "public", "deneme.css"), "b{}");
+        y = S.Get("/deneme.css", null);
+        Assert.Equal("b{}", y.Text); Assert.Equal("text/css; charset=utf-8", y.Type);
         Assert.Equal(404, S.Get("/%2e%2e/app.cs", null).Status);
         Assert.Equal(404, S.Get("/..%2FWebPos.exe", null).Status);
         Assert.Equal(404, S.Get("/yok.js", null).Status);
