@@ -7,6 +7,7 @@ using System.Linq;
 using Alfa;
 using WebPos;
 using Xunit;
+using static Sunucu;
 
 // V1, V3, V4, W14, W23: aktarım aracı, içe/dışa aktarma, geri yükleme, özel raporlar ve pano.
 [Collection("sunucu")]
@@ -14,8 +15,6 @@ public class AktarmaTests
 {
     readonly Sunucu S;
     public AktarmaTests(Sunucu s) { S = s; }
-    static Dictionary<string, object> O(params object[] kv) { return J.Obj(kv); }
-    static List<Dictionary<string, object>> L(object o) { return J.LL(o).Select(J.DD).ToList(); }
     static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
     static Dictionary<string, object> Paket() { return J.DD(J.Parse(File.ReadAllText(Path.Combine(Dir, "paket.json")))); }
 

@@ -8,6 +8,7 @@ using System.Threading;
 using Alfa;
 using WebPos;
 using Xunit;
+using static Sunucu;
 
 // W16, W17, W20: arayan kimlik (HTTP ve seri hat satırları) ve yazdırma kuyruğu.
 [Collection("sunucu")]
@@ -15,7 +16,6 @@ public class CihazTests
 {
     readonly Sunucu S;
     public CihazTests(Sunucu s) { S = s; }
-    static Dictionary<string, object> O(params object[] kv) { return J.Obj(kv); }
 
     [Fact]
     public void W16_HttpArayanKimlik()

@@ -4,6 +4,7 @@ using System.Linq;
 using Alfa;
 using WebPos;
 using Xunit;
+using static Sunucu;
 
 // İşlerin dayandığı kurallar: adisyon toplamları, kural koşulları, ifade motoru, kural eylemleri.
 [Collection("sunucu")]
@@ -11,7 +12,6 @@ public class KuralTests
 {
     readonly Sunucu S;
     public KuralTests(Sunucu s) { S = s; }
-    static Dictionary<string, object> O(params object[] kv) { return J.Obj(kv); }
     static object[] Ops(params object[] ops) { return ops; }
 
     static TOrder Sip(double price, double qty = 1) { return new TOrder { Price = price, Qty = qty }; }

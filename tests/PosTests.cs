@@ -4,6 +4,7 @@ using System.Linq;
 using Alfa;
 using WebPos;
 using Xunit;
+using static Sunucu;
 
 // W8-W13, W15, W19: adisyon, terminal, kurallar, ekranlar, gün ve raporlar, paket, ayarlar.
 [Collection("sunucu")]
@@ -11,12 +12,10 @@ public class PosTests
 {
     readonly Sunucu S;
     public PosTests(Sunucu s) { S = s; }
-    static Dictionary<string, object> O(params object[] kv) { return J.Obj(kv); }
     static object[] Ops(params object[] ops) { return ops; }
     static long Id(string code, string sql) { return Convert.ToInt64(Tenants.Open(code).Get(sql)["id"]); }
     static long Mi(string code, string name) { return Id(code, "SELECT id FROM menu_items WHERE name='" + name + "'"); }
     static long Ent(string code, string name) { return Id(code, "SELECT id FROM entities WHERE name='" + name + "'"); }
-    static List<Dictionary<string, object>> L(object o) { return J.LL(o).Select(J.DD).ToList(); }
 
     [Fact]
     public void W8_Bootstrap()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -61,6 +62,9 @@ public sealed class Sunucu
 
     /// <summary>İstenen 200 değilse yanıt metniyle düşer.</summary>
     public Dictionary<string, object> Ok(Yanit y) { Assert.True(y.Status == 200, y.Status + " " + y.Text); return y.Json; }
+
+    public static Dictionary<string, object> O(params object[] kv) { return Alfa.J.Obj(kv); }
+    public static List<Dictionary<string, object>> L(object o) { return Alfa.J.LL(o).Select(Alfa.J.DD).ToList(); }
 
     public string Login(string tenant, string pin)
     {

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using WebPos;
 using Xunit;
+using static Sunucu;
 
 // W1, W4-W7, W18: başlatma, web istemcisi, kurulum, işletme bilgisi, giriş ve anlık olaylar.
 [Collection("sunucu")]
@@ -14,7 +15,6 @@ public class SunucuTests
 {
     readonly Sunucu S;
     public SunucuTests(Sunucu s) { S = s; }
-    static Dictionary<string, object> O(params object[] kv) { return Alfa.J.Obj(kv); }
 
     [Fact]
     public void W1_IlkAcilistaRestoranKurulurVeInfoCevaplar()

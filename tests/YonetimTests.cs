@@ -9,6 +9,7 @@ using System.Threading;
 using Alfa;
 using WebPos;
 using Xunit;
+using static Sunucu;
 
 // W2, W21, W22, W24: başlatma seçenekleri, yönetim tabloları, otomasyon yönetimi, veritabanı ayarları.
 [Collection("sunucu")]
@@ -16,8 +17,6 @@ public class YonetimTests
 {
     readonly Sunucu S;
     public YonetimTests(Sunucu s) { S = s; }
-    static Dictionary<string, object> O(params object[] kv) { return J.Obj(kv); }
-    static List<Dictionary<string, object>> L(object o) { return J.LL(o).Select(J.DD).ToList(); }
 
     [Fact]
     public void W2_KiraciVeOrnekSecenekleri()
