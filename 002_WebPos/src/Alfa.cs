@@ -327,7 +327,7 @@ namespace Alfa
             if (cacheControl != null) Headers["Cache-Control"] = cacheControl;
             Body.SetLength(0); Body.Write(bytes, 0, bytes.Length);
         }
-        public void Json(int status, object o) { Send(status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(J.Str(o)), "no-store"); }
+        public void Json(int status, object o) { Send(status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(J.Str(o)), null); }
         public void Text(int status, string text) { Send(status, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(text ?? ""), null); }
     }
 }
