@@ -60,6 +60,9 @@ public class PosTests
         Assert.Contains(L(t["states"]), x => J.S(x, "s") == "Hesap");
         t = S.Ok(S.Post("/api/tickets/pay", O("id", tid, "payments", Ops(O("typeId", 1, "amount", 500))), tok));
         Assert.Equal(true, t["isClosed"]); Assert.Equal(100, J.Num(t, "change"));
+        // kapalı adisyon kayıtlı toplamlarıyla okunur
+        t = S.Ok(S.Get("/api/ticket?id=" + tid, tok));
+        Assert.Equal(429, J.Num(t, "sum")); Assert.Equal(429, J.Num(t, "paid"));
 
         // ödemede eklenen siparişler tek tur numarası alır
         long a = (long)J.Num(S.Ok(S.Post("/api/tickets/save", O("ops", Ops(O("op", "add", "menuItemId", salata))), tok)), "id");

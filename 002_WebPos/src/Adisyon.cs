@@ -80,6 +80,7 @@ namespace WebPos
                 Date = S(r["date"]), LastOrderDate = S(r["last_order_date"]), LastPaymentDate = S(r["last_payment_date"]), LastUser = S(r["last_modified_user"]),
                 CreatedBy = S(r["created_by"]), ClosedAt = S(r["closed_at"]), Note = S(r["note"]),
                 IsClosed = L(r["is_closed"]) == 1, IsLocked = L(r["is_locked"]) == 1, Version = (int)L(r["version"]),
+                PlainSum = D(r["plain_sum"]), Sum = D(r["total"]), Paid = D(r["paid"]), Remaining = D(r["remaining"]),
                 Tags = States(S(r["tags"])), States = States(S(r["states"]))
             };
             foreach (var e in db.All("SELECT te.*, et.name AS type_name FROM ticket_entities te LEFT JOIN entity_types et ON et.id=te.type_id WHERE te.ticket_id=? ORDER BY et.sort", id))
