@@ -12,7 +12,6 @@ public class KuralTests
 {
     readonly Sunucu S;
     public KuralTests(Sunucu s) { S = s; }
-    static object[] Ops(params object[] ops) { return ops; }
 
     static TOrder Sip(double price, double qty = 1) { return new TOrder { Price = price, Qty = qty }; }
 

@@ -12,7 +12,6 @@ public class PosTests
 {
     readonly Sunucu S;
     public PosTests(Sunucu s) { S = s; }
-    static object[] Ops(params object[] ops) { return ops; }
     static long Id(string code, string sql) { return Convert.ToInt64(Tenants.Open(code).Get(sql)["id"]); }
     static long Mi(string code, string name) { return Id(code, "SELECT id FROM menu_items WHERE name='" + name + "'"); }
     static long Ent(string code, string name) { return Id(code, "SELECT id FROM entities WHERE name='" + name + "'"); }

@@ -65,6 +65,7 @@ public sealed class Sunucu
 
     public static Dictionary<string, object> O(params object[] kv) { return Alfa.J.Obj(kv); }
     public static List<Dictionary<string, object>> L(object o) { return Alfa.J.LL(o).Select(Alfa.J.DD).ToList(); }
+    public static object[] Ops(params object[] ops) { return ops; }
 
     public string Login(string tenant, string pin)
     {
