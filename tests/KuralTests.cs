@@ -74,6 +74,7 @@ public class KuralTests
         Kural(db, 6, "E", 0, "Not", "Matches", "^a+$", "Masa", "Starts", "B");
         Kural(db, 7, "E", 0, "Not", "Matches", "(", "Masa", "NotEquals", "B");                      // bozuk düzenli ifade: eşleşmez
         Kural(db, 8, "Başka", 0);
+        Kural(db, 10, "F", 0, "TicketTag:Yok", "IsNull", "");                                       // atanmamış etiket boş sayılır
         db.Upsert("samba_cfg", new[] { "tbl", "id" }, new[] { "tbl", "id", "data" }, "AppRules", 9L, J.Str(O("Id", 9, "Name", "k9", "EventName", "E", "RuleConstraints", "[bozuk")));
         WebPos.Kural.Invalidate("kosul");
         Func<object, object, string, List<string>> fire = (masa, tutar, not) =>
@@ -85,6 +86,9 @@ public class KuralTests
         Assert.Equal(new[] { "k1", "k3", "k6" }, fire("B", 12m, "aaa"));
         Assert.Equal(new[] { "k2", "k4", "k5" }, fire("C", 3m, ""));
         Assert.Equal(new[] { "k2", "k4" }, fire("A", 3m, "x"));
+        var cf = new RuleCtx { Db = db };
+        WebPos.Kural.Fire(cf, "F", null);
+        Assert.Equal(new[] { "kural: k10" }, cf.Log);
         Assert.Empty(WebPos.Kural.ConstraintValues(db, "Başka", "Masa"));
         Assert.Equal(new[] { "A", "B", "Z" }, WebPos.Kural.ConstraintValues(db, "E", "Masa"));
     }
@@ -145,5 +149,12 @@ public class KuralTests
         var sil = S.Ok(S.Post("/api/terminal/command", O("draftId", r["draftId"], "name", "Sil", "selected", Ops("i" + J.Num(J.LL(r["orders"]).Select(J.DD).First(), "id"))), tok));
         Assert.Equal(true, sil["deleted"]); Assert.Equal((double)tid, J.Num(sil, "id"));
         Assert.Equal(404, S.Get("/api/ticket?id=" + tid, tok).Status);
+
+        // toplu komutta ödeme isteyen adisyon, önceki adisyonların kural kayıtlarını da döndürür
+        kural2("Öde Not", "Öde", new[] { eylem("Öde Not", "ChangeTicketProperties", O("TicketNote", "öde")) }, "", new object[0]);
+        kural2("Öde", "Öde", new[] { eylem("Ödeme", "DisplayPaymentScreen", O()) }, "", new object[] { O("L", "TicketTotal", "O", "Greater", "R", "30") });
+        Func<long, object> kapali = mi => J.Num(S.Ok(S.Post("/api/terminal/close", O("draftId", S.Ok(S.Post("/api/terminal/open", O("ops", Ops(O("op", "add", "menuItemId", mi))), tok))["draftId"]), tok)), "id");
+        var ode = S.Ok(S.Post("/api/terminal/command-tickets", O("ticketIds", Ops(kapali(cay), kapali(kola)), "name", "Öde"), tok));
+        Assert.Equal(true, ode["open"]); Assert.Equal(3, J.LL(ode["ruleLog"]).Count);
     }
 }

@@ -91,6 +91,12 @@ public class SunucuTests
         for (int i = 0; i < 6; i++) Assert.Equal(401, S.Ask("POST", "/api/login", body, null, ip).Status);
         Assert.Equal(429, S.Ask("POST", "/api/login", "{\"tenant\":\"kilit\",\"pin\":\"1234\"}", null, ip).Status);
         Assert.Equal(200, S.Post("/api/login", O("tenant", "kilit", "pin", "1234"), null).Status);
+        // başka kullanıcının PIN'ine çarpan değişim denemeleri de kilitler
+        Tenants.Open("kilit").Run("INSERT INTO users(name,pin,role_id) VALUES('İkinci','5555',1)");
+        string tok = S.Login("kilit", "1234");
+        var ip2 = new Dictionary<string, string> { { "X-Forwarded-For", "203.0.113.8" } };
+        for (int i = 0; i < 6; i++) Assert.Equal(400, S.Ask("POST", "/api/me/pin", "{\"pin\":\"5555\"}", tok, ip2).Status);
+        Assert.Equal(429, S.Ask("POST", "/api/me/pin", "{\"pin\":\"4321\"}", tok, ip2).Status);
     }
 
     [Fact]

@@ -190,5 +190,11 @@ public class YonetimTests
             "IF OBJECT_ID(N'[dbo].[samba_cfg]', N'U') IS NULL CREATE TABLE [samba_cfg]([tbl] NVARCHAR(200) NOT NULL, [id] BIGINT NOT NULL, [data] NVARCHAR(MAX), PRIMARY KEY([tbl],[id]))",
             "IF NOT EXISTS(SELECT 1 FROM sys.indexes WHERE name=N'ix_portion_mi' AND object_id=OBJECT_ID(N'[portions]')) CREATE INDEX [ix_portion_mi] ON [portions]([menu_item_id])",
             "IF COL_LENGTH(N'[departments]', N'price_tag') IS NULL ALTER TABLE [departments] ADD [price_tag] NVARCHAR(MAX) DEFAULT N''" }, ddl);
+        Assert.Equal(new[] {
+            "IF OBJECT_ID(N'[dbo].[ek]', N'U') IS NULL CREATE TABLE [ek]([ad] NVARCHAR(200) NOT NULL, [adet] BIGINT DEFAULT 0, [tutar] FLOAT)",
+            "IF NOT EXISTS(SELECT 1 FROM sys.indexes WHERE name=N'ix_ek_ad' AND object_id=OBJECT_ID(N'[ek]')) CREATE INDEX [ix_ek_ad] ON [ek]([ad] DESC)",
+            "IF COL_LENGTH(N'[ek]', N'kod') IS NULL ALTER TABLE [ek] ADD [kod] NVARCHAR(MAX) DEFAULT N''" },
+            TSql.Ddl("CREATE TABLE IF NOT EXISTS ek(ad VARCHAR(40) NOT NULL, adet SMALLINT DEFAULT 0, tutar NUMERIC(10,2));\nCREATE INDEX IF NOT EXISTS ix_ek_ad ON ek(ad COLLATE NOCASE DESC);\nALTER TABLE ek ADD COLUMN kod VARCHAR(20) DEFAULT ''"));
+        Assert.Throws<NotSupportedException>(() => TSql.Dml("SELECT a FROM x UNION SELECT b FROM y LIMIT 5"));
     }
 }

@@ -103,7 +103,7 @@ namespace WebPos
         {
             return Get(db).Actions.Any(x =>
                 S(x, "ActionType") == "ExecutePrintJob"
-                && !Regex.IsMatch(Lower(S(x, "Parameter")), "hesap|adisyon|bill|fiş|fis|receipt|makbuz"));
+                && !Regex.IsMatch(Lower(S(x, "Parameter")).Replace('ı', 'i'), "hesap|adisyon|bill|fiş|fis|receipt|makbuz"));
         }
 
         private static long L(Dictionary<string, object> d, string k)
@@ -190,8 +190,10 @@ namespace WebPos
             string right = Pre(S(c, "R"), data);
             // A left side that is not a data key is treated as a template and expanded, so it can
             // hold placeholders like {TICKET TOTAL}; expansion yields a string, so the string
-            // branch below applies to it.
-            object lv = data.ContainsKey(left) ? data[left] : Pre(left, data);
+            // branch below applies to it. Plain text naming no data key, such as an unset
+            // TicketTag:X, reads as empty.
+            bool tpl = left.IndexOf('{') >= 0 || left.IndexOf("[:", StringComparison.Ordinal) >= 0;
+            object lv = data.ContainsKey(left) ? data[left] : tpl ? Pre(left, data) : "";
             if (lv == null) lv = "";
 
             // Only values stored as numbers take the numeric branch; for them any unknown

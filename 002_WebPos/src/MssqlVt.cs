@@ -297,6 +297,9 @@ namespace WebPos
         // Bulk replace a table's rows via SqlBulkCopy.
         public int CopyFrom(string table, List<Dictionary<string, object>> rows)
         {
+            // The delete and the bulk load share one transaction (the caller's Tx() when there is
+            // one), so a failed load leaves the old rows in place.
+            if (_txc.Value == null) return Tx(() => CopyFrom(table, rows));
             // 1) destination schema -> required column order + column types
             var cols = Query("SELECT c.name, t.name AS type FROM sys.columns c JOIN sys.types t ON t.user_type_id=c.user_type_id WHERE c.object_id=OBJECT_ID(@p0)", new object[] { "[" + table + "]" });
             // -1 signals a missing destination table, distinct from 0 for a table that was emptied
@@ -341,10 +344,9 @@ namespace WebPos
                 dt.Rows.Add(dr);
             }
             // 3) bulk copy, KEEP_IDENTITY (migrated rows keep their PKs)
-            using (var cn = new SqlConnection(_cs))
-            using (var bulk = new SqlBulkCopy(cn, SqlBulkCopyOptions.KeepIdentity | SqlBulkCopyOptions.TableLock, null))
+            using (var bulk = new SqlBulkCopy(_txc.Value, SqlBulkCopyOptions.KeepIdentity | SqlBulkCopyOptions.TableLock, _tx.Value))
             {
-                cn.Open(); bulk.DestinationTableName = TSql.Q(table); bulk.BulkCopyTimeout = 600;
+                bulk.DestinationTableName = TSql.Q(table); bulk.BulkCopyTimeout = 600;
                 foreach (var cn2 in names) bulk.ColumnMappings.Add(cn2, cn2);
                 bulk.WriteToServer(dt);
             }

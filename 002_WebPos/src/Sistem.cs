@@ -137,6 +137,9 @@ namespace WebPos
             if (name.Length == 0) throw new PosError(400, "İşletme adını yazın.");
             if (pin.Length < 4 || pin.Length > 12 || !pin.All(char.IsDigit)) throw new PosError(400, "Yönetici PIN'i 4-12 rakam olmalı.");
             if (admin.Length == 0) admin = "Yönetici";
+            // Örnek verideki garson/kasa PIN'leri (Seed.Demo) işletme oluşmadan denetlenir; sonra
+            // reddedilse kurulum yarım kalır ve tekrar denenemez.
+            if (J.IsTrue(b, "sample") && (pin == "1111" || pin == "2222")) throw new PosError(400, "Bu PIN örnek verideki başka bir kullanıcıda var; farklı bir PIN seçin.");
             var db = J.DD(J.Get(b, "db"));
             if (J.S(db, "mode") == "mssql")
             {

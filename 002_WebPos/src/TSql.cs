@@ -195,6 +195,9 @@ namespace WebPos
                 for (int j = i - 1; j >= 0; j--) if (t[j].D == d && W(t[j], "SELECT")) { s = j; break; }
                 if (s >= 0) // eşleşme yoksa sorguyu DOKUNMADAN bırakın
                 {
+                    // TOP on one SELECT of a UNION would limit that branch only, not the result.
+                    for (int j = s - 1; j >= 0 && t[j].D >= d; j--)
+                        if (t[j].D == d && (W(t[j], "UNION") || W(t[j], "EXCEPT") || W(t[j], "INTERSECT"))) throw new NotSupportedException("LIMIT/UNION: " + sql);
                     t[i].T = "";
                     // Only LIMIT and its value are blanked. The whitespace between them remains
                     // and becomes harmless spacing.
@@ -260,8 +263,8 @@ namespace WebPos
         private static string ColType(string sqliteType, bool key)
         {
             string u = (sqliteType ?? "").ToUpperInvariant();
-            // A prefix match covers INT, INTEGER and similar names.
-            if (u.StartsWith("INT"))  return "BIGINT";
+            // As in SQLite, any name containing INT (INTEGER, BIGINT, SMALLINT, ...) is an integer.
+            if (u.Contains("INT"))  return "BIGINT";
             if (u == "REAL"   || u.StartsWith("FLOA") || u.StartsWith("DOUB") || u.StartsWith("NUM")) return "FLOAT";
             if (u == "BLOB") return "VARBINARY(MAX)";
             // NVARCHAR(MAX) cannot be an index key column in SQL Server, so key columns get a
@@ -327,6 +330,8 @@ namespace WebPos
                         // type. That word is moved back into the rest, and ColType("") gives
                         // NVARCHAR.
                         if (Regex.IsMatch(typ, @"^(NOT|DEFAULT|PRIMARY|UNIQUE|COLLATE)$", RegexOptions.IgnoreCase)) { rest = typ + " " + rest; typ = ""; }
+                        // A size such as VARCHAR(40) or NUMERIC(10,2) is dropped; ColType gives the size.
+                        else rest = Regex.Replace(rest, @"^\([^)]*\)", "");
                         // INTEGER PRIMARY KEY (rowid takma adı) → BIGINT IDENTITY.
                         bool bigIntId = Regex.IsMatch(rest, @"PRIMARY\s+KEY", RegexOptions.IgnoreCase) && typ.ToUpperInvariant().StartsWith("INT");
                         // For an identity column, anything after PRIMARY KEY in the definition is
@@ -340,13 +345,14 @@ namespace WebPos
                 tm = Regex.Match(st, @"^CREATE\s+(UNIQUE\s+)?INDEX\s+IF\s+NOT\s+EXISTS\s+(\w+)\s+ON\s+(\w+)\s*\(([^)]*)\)\s*$", RegexOptions.IgnoreCase);
                 if (tm.Success)
                 {
-                    stmtList.Add("IF NOT EXISTS(SELECT 1 FROM sys.indexes WHERE name=N'" + tm.Groups[2].Value + "' AND object_id=OBJECT_ID(N'" + Q(tm.Groups[3].Value) + "')) CREATE " + (tm.Groups[1].Success && tm.Groups[1].Value.Length > 0 ? "UNIQUE " : "") + "INDEX " + Q(tm.Groups[2].Value) + " ON " + Q(tm.Groups[3].Value) + "(" + string.Join(",", tm.Groups[4].Value.Split(',').Select(c => { var f = c.Trim().Split(' '); return Q(f[0]) + (f.Length > 1 ? " " + f[1] : ""); })) + ")");
+                    stmtList.Add("IF NOT EXISTS(SELECT 1 FROM sys.indexes WHERE name=N'" + tm.Groups[2].Value + "' AND object_id=OBJECT_ID(N'" + Q(tm.Groups[3].Value) + "')) CREATE " + (tm.Groups[1].Success && tm.Groups[1].Value.Length > 0 ? "UNIQUE " : "") + "INDEX " + Q(tm.Groups[2].Value) + " ON " + Q(tm.Groups[3].Value) + "(" + string.Join(",", tm.Groups[4].Value.Split(',').Select(c => { var f = Regex.Replace(c, @"\s+COLLATE\s+\w+", "", RegexOptions.IgnoreCase).Trim().Split(' '); return Q(f[0]) + (f.Length > 1 ? " " + f[1] : ""); })) + ")");
                     continue;
                 }
                 tm = Regex.Match(st, @"^ALTER\s+TABLE\s+(\w+)\s+ADD\s+COLUMN\s+(\w+)\s+(\w+)\s*([\s\S]*)$", RegexOptions.IgnoreCase);
                 if (tm.Success)
                 {
-                    stmtList.Add("IF COL_LENGTH(N'" + Q(tm.Groups[1].Value) + "', N'" + tm.Groups[2].Value + "') IS NULL ALTER TABLE " + Q(tm.Groups[1].Value) + " ADD " + Q(tm.Groups[2].Value) + " " + ColType(tm.Groups[3].Value, false) + (tm.Groups[4].Value.Trim().Length > 0 ? " " + Defaults(tm.Groups[4].Value.Trim()) : ""));
+                    string add = Regex.Replace(tm.Groups[4].Value, @"^\([^)]*\)", "").Trim();
+                    stmtList.Add("IF COL_LENGTH(N'" + Q(tm.Groups[1].Value) + "', N'" + tm.Groups[2].Value + "') IS NULL ALTER TABLE " + Q(tm.Groups[1].Value) + " ADD " + Q(tm.Groups[2].Value) + " " + ColType(tm.Groups[3].Value, false) + (add.Length > 0 ? " " + Defaults(add) : ""));
                     continue;
                 }
                 // Any other statement goes through Dml, so INSERT OR and ON CONFLICT still raise

@@ -83,9 +83,9 @@ namespace WebPos
             var old = _m; var keep = _open.Values.ToList();
             // The new master is opened and prepared before anything is saved or closed, so a bad
             // setting throws here and the old configuration stays in effect.
-            _m = cfg.OpenMaster(_dir, _base);
-            _m.Exec(MasterDdl);
-            Cfg = cfg; cfg.Save(_dir);
+            var m = cfg.OpenMaster(_dir, _base);
+            try { m.Exec(MasterDdl); } catch { try { m.Dispose(); } catch { } throw; }
+            _m = m; Cfg = cfg; cfg.Save(_dir);
             // Clearing before disposing makes later Open calls build fresh TenantDbs on the new
             // backend. A request still holding an old TenantDb may fail once it is disposed.
             _open.Clear();

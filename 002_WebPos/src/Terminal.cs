@@ -122,7 +122,7 @@ namespace WebPos
         public static Dictionary<string, object> Get(Session s, Dictionary<string, object> body)
         {
             var d = Find(s, body);
-            return Result(d, null);
+            lock (d) return Result(d, null);
         }
         public static Dictionary<string, object> Discard(Session s, Dictionary<string, object> body)
         {
@@ -161,8 +161,7 @@ namespace WebPos
         public static Dictionary<string, object> Op(Session s, Dictionary<string, object> body)
         {
             var d = Find(s, body); var c = Ctx(s, d.T);
-            lock (d) ApplyOps(d, c, J.LL(J.Get(body, "ops")));
-            return Result(d, c);
+            lock (d) { ApplyOps(d, c, J.LL(J.Get(body, "ops"))); return Result(d, c); }
         }
         public static Dictionary<string, object> Command(Session s, Dictionary<string, object> body)
         {
@@ -180,8 +179,8 @@ namespace WebPos
                 Adisyon.Audit(s.T, s, "Komut", name + (value.Length > 0 ? " = " + value : "") + " #" + d.T.Number);
                 d.Dirty = true;
                 if (c.CloseRequested) return CloseDraft(d, c);
+                return Result(d, c);
             }
-            return Result(d, c);
         }
         private static Dictionary<string, object> Locals(Dictionary<string, object> body)
         {
@@ -215,10 +214,11 @@ namespace WebPos
                 bool move = c.PaymentRequested || c.Ui.Select(J.DD).Any(u => J.S(u, "type") == "displayTicket");
                 if (move)
                 {
-                    // Ödeme ya da gösterim istenirse adisyon açık oturum olarak döner.
-                    c.Ui = c.Ui.Select(J.DD).Where(u => J.S(u, "type") != "displayTicket").Cast<object>().ToList();
+                    // Ödeme ya da gösterim istenirse adisyon açık oturum olarak döner; önceki
+                    // adisyonların ekran işleri ve kural kayıtları da onunla döner.
+                    c.Ui = ui.Concat(c.Ui.Select(J.DD).Where(u => J.S(u, "type") != "displayTicket")).ToList();
                     d.Dirty = true;
-                    var r = Result(d, c); r["open"] = true; return r;
+                    var r = Result(d, c); r["open"] = true; if (log.Count > 0) r["ruleLog"] = log; return r;
                 }
                 // Tickets that need no further action are saved and closed right away. Their draft
                 // lives only for the length of this loop.
@@ -331,7 +331,7 @@ namespace WebPos
                 bool toPrinter = false;
                 // Looks for a user command named like "print bill". In Samba mode that command's
                 // rules handle the bill instead of the built-in printing.
-                var named = Kural.Commands(s.T).Select(J.DD).FirstOrDefault(x => { string n = Kural_Lower(J.S(x, "name")); return n == "hesap yaz" || n == "hesap yazdır" || n == "print bill"; });
+                var named = Kural.Commands(s.T).Select(J.DD).FirstOrDefault(x => { string n = Kural_Lower(J.S(x, "name")); return n == "hesap yaz" || n == "hesap yazdır" || n.Replace('ı', 'i') == "print bill"; });
                 if (Kural.SambaMode(s.T) && named != null)
                     Kural.Fire(c, "AutomationCommandExecuted", J.Obj("AutomationCommandName", J.S(named, "name"), "CommandValue", "", "Value", ""));
                 else
@@ -343,8 +343,8 @@ namespace WebPos
                 if (toPrinter) { d.T.SetState("Hesap", "İstendi"); Persist(d, c); }
                 if (toPrinter && Yazici.Bill(s.T, d.T, s.UserName, false))
                     foreach (var x in c.Ui.Select(J.DD).Where(x => J.S(x, "type") == "print")) x["server"] = true;
+                return Result(d, c);
             }
-            return Result(d, c);
         }
         private static string Kural_Lower(string s) { return (s ?? "").ToLower(new System.Globalization.CultureInfo("tr-TR")); }
 
@@ -397,8 +397,8 @@ namespace WebPos
                     return r;
                 }
                 Persist(d, c);
+                var j = Result(d, c); j["change"] = R2(tendered); return j;
             }
-            var j = Result(d, c); j["change"] = R2(tendered); return j;
         }
     }
 }

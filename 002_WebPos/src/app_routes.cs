@@ -111,9 +111,12 @@ namespace WebPos
             if (path == "/api/me/pin" && post)
             {
                 string np = Alfa.J.S(req.JsonBody(), "pin").Trim();
+                // başka kullanıcının PIN'ine çarpan denemeler girişteki gibi sayılır
+                string ipk = Ip(req) + "|" + se.T.Code;
+                if (Fails(ipk) >= 6 || Fails(Ip(req)) >= 20) throw new PosError(429, "Çok fazla hatalı deneme. 5 dakika sonra tekrar deneyin.");
                 if (np.Length < 4 || np.Length > 12 || !np.All(char.IsDigit)) throw new PosError(400, "PIN 4-12 rakam olmalı.");
                 if (np == "1234") throw new PosError(400, "1234 dışında bir PIN seçin.");
-                if (T.Get("SELECT id FROM users WHERE pin=? AND id<>?", np, se.UserId) != null) throw new PosError(400, "Bu PIN başka bir kullanıcıda var.");
+                if (T.Get("SELECT id FROM users WHERE pin=? AND id<>?", np, se.UserId) != null) { Fail(ipk); Fail(Ip(req)); throw new PosError(400, "Bu PIN başka bir kullanıcıda var."); }
                 T.Run("UPDATE users SET pin=? WHERE id=?", np, se.UserId);
                 Adisyon.Audit(T, se, "PIN değiştirildi", se.UserName);
                 res.Json(200, Alfa.J.Obj(new object[] { "ok", true }));
