@@ -58,7 +58,7 @@ namespace WebPos
             }
             foreach (var job in c.Prints.Distinct().ToList())
             {
-                string k = Kural_Lower(job);
+                string k = Kural_Lower(job).Replace('ı', 'i');
                 // The job name picks its kind. Any name matching a bill or receipt word prints the
                 // bill, and everything else goes to the kitchen.
                 string kind = System.Text.RegularExpressions.Regex.IsMatch(k, "hesap|adisyon|bill|fiş|fis|receipt|makbuz") ? "bill" : "kitchen";
