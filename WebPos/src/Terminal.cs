@@ -58,7 +58,7 @@ namespace WebPos
             }
             foreach (var job in c.Prints.Distinct().ToList())
             {
-                string k = Kural_Lower(job).Replace('ı', 'i');
+                string k = Lower(job).Replace('ı', 'i');
                 // The job name picks its kind. Any name matching a bill or receipt word prints the
                 // bill, and everything else goes to the kitchen.
                 string kind = System.Text.RegularExpressions.Regex.IsMatch(k, "hesap|adisyon|bill|fiş|fis|receipt|makbuz") ? "bill" : "kitchen";
@@ -103,9 +103,9 @@ namespace WebPos
             else
             {
                 long dep = (long)Num(body, "departmentId"); if (dep == 0) dep = s.DepartmentId;
-                var deps = db.Get("SELECT id,ticket_type_id FROM departments WHERE id=?", dep) ?? db.Get("SELECT id,ticket_type_id FROM departments ORDER BY sort LIMIT 1");
-                long tt = (long)Num(body, "ticketTypeId"); if (tt == 0) tt = L(deps["ticket_type_id"]);
-                t = new Ticket { DepartmentId = L(deps["id"]), TypeId = tt, Date = Schema.Now(), CreatedBy = s.UserName, WpId = Adisyon.OpenWorkPeriod(db) };
+                var dept = db.Get("SELECT id,ticket_type_id FROM departments WHERE id=?", dep) ?? db.Get("SELECT id,ticket_type_id FROM departments ORDER BY sort LIMIT 1");
+                long tt = (long)Num(body, "ticketTypeId"); if (tt == 0) tt = L(dept["ticket_type_id"]);
+                t = new Ticket { DepartmentId = L(dept["id"]), TypeId = tt, Date = Schema.Now(), CreatedBy = s.UserName, WpId = Adisyon.OpenWorkPeriod(db) };
                 if (!Kural.SambaMode(db)) t.SetState("Status", "Unpaid");
                 fresh = true;
             }
@@ -331,7 +331,7 @@ namespace WebPos
                 bool toPrinter = false;
                 // Looks for a user command named like "print bill". In Samba mode that command's
                 // rules handle the bill instead of the built-in printing.
-                var named = Kural.Commands(s.T).Select(J.DD).FirstOrDefault(x => { string n = Kural_Lower(J.S(x, "name")); return n == "hesap yaz" || n == "hesap yazdır" || n.Replace('ı', 'i') == "print bill"; });
+                var named = Kural.Commands(s.T).Select(J.DD).FirstOrDefault(x => { string n = Lower(J.S(x, "name")); return n == "hesap yaz" || n == "hesap yazdır" || n.Replace('ı', 'i') == "print bill"; });
                 if (Kural.SambaMode(s.T) && named != null)
                     Kural.Fire(c, "AutomationCommandExecuted", J.Obj("AutomationCommandName", J.S(named, "name"), "CommandValue", "", "Value", ""));
                 else
@@ -346,13 +346,13 @@ namespace WebPos
                 return Result(d, c);
             }
         }
-        private static string Kural_Lower(string s) { return (s ?? "").ToLower(new System.Globalization.CultureInfo("tr-TR")); }
+        private static string Lower(string s) { return (s ?? "").ToLower(new CultureInfo("tr-TR")); }
 
         // --- payment: ödeme al (işlemleri birlikte uygula) -------------------
         public static Dictionary<string, object> Pay(Session s, Dictionary<string, object> body)
         {
             var d = Find(s, body); var c = Ctx(s, d.T); var db = s.T; var t = d.T;
-            double tendered = 0;
+            double change = 0;
             lock (d)
             {
                 var ops = J.LL(J.Get(body, "ops"));
@@ -378,7 +378,7 @@ namespace WebPos
                     // 50 tendered on 42.50 applies 42.50 and gives 7.50 change.
                     double apply = Math.Min(amt, t.Remaining);
                     if (amt > t.Remaining && L(pay["is_cash"]) != 1) throw new PosError(400, Convert.ToString(pay["name"]) + " ile kalan tutardan fazla ödeme alınamaz.");
-                    tendered += R2(amt - apply);
+                    change += R2(amt - apply);
                     t.Payments.Add(new TPay { TypeId = L(pay["id"]), Name = Convert.ToString(pay["name"]), Amount = R2(apply), Tendered = amt, Date = Schema.Now(), User = s.UserName });
                     t.LastPaymentDate = Schema.Now(); d.Dirty = true;
                     Adisyon.Recalc(t);
@@ -392,12 +392,12 @@ namespace WebPos
                     // When rules don't close tickets themselves, a fully paid ticket is marked
                     // closed here before CloseDraft stores it.
                     if (!Kural.RulesCloseTickets(db)) { t.IsClosed = true; t.ClosedAt = Schema.Now(); if (!Kural.SambaMode(db)) { t.SetState("Status", "Paid"); t.SetState("Hesap", ""); } }
-                    var r = CloseDraft(d, c); r["change"] = R2(tendered);
+                    var r = CloseDraft(d, c); r["change"] = R2(change);
                     if (t.IsClosed && db.Setting("print_receipt", "") == "1" && Yazici.Bill(db, t, s.UserName, true)) r["receiptPrinted"] = true;
                     return r;
                 }
                 Persist(d, c);
-                var j = Result(d, c); j["change"] = R2(tendered); return j;
+                var j = Result(d, c); j["change"] = R2(change); return j;
             }
         }
     }
