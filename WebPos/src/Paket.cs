@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Alfa;
-using H = Alfa.J;
 
 namespace WebPos {
 // ===== paketçi modülü =====
@@ -57,13 +56,13 @@ public static class Paket {
         try {
             // Later duplicates of a tag name overwrite earlier ones; malformed JSON gives an empty
             // map rather than an error.
-            foreach (var x in H.LL(H.Parse(string.IsNullOrEmpty(json) ? "[]" : json)).Select(H.DD)) d[H.S(x, "s")] = H.S(x, "v");
+            foreach (var x in J.LL(J.Parse(string.IsNullOrEmpty(json) ? "[]" : json)).Select(J.DD)) d[J.S(x, "s")] = J.S(x, "v");
         } catch {}
         return d;
     }
 
     private static Dictionary<string, object> Cust(string json) {
-        try { return H.DD(H.Parse(string.IsNullOrEmpty(json) ? "{}" : json)); } catch { return new Dictionary<string, object>(); }
+        try { return J.DD(J.Parse(string.IsNullOrEmpty(json) ? "{}" : json)); } catch { return new Dictionary<string, object>(); }
     }
 
     // büyük/küçük harf duyarsız özel alan adlarından tel / adres / not seçer.
@@ -100,17 +99,17 @@ public static class Paket {
             Dictionary<string, object> courier = lst.FirstOrDefault(e => courierTypeId > 0 && L(e["type_id"]) == courierTypeId && L(e["entity_id"]) > 0);
             Dictionary<string, object> cc = ctEnt == null ? new Dictionary<string, object>() : Cust(S(ctEnt["custom"]));
             // "since" falls back to the ticket date when the Paket state has no time stamp.
-            var stl = H.LL(H.Parse(S(k["states"]).Length > 0 ? S(k["states"]) : "[]")).Select(H.DD).FirstOrDefault(x => H.S(x, "s") == StateName);
+            var stl = J.LL(J.Parse(S(k["states"]).Length > 0 ? S(k["states"]) : "[]")).Select(J.DD).FirstOrDefault(x => J.S(x, "s") == StateName);
             Dictionary<string, string> tg = Tags(S(k["tags"]));
-            Dictionary<string, object> o = H.Obj(
+            Dictionary<string, object> o = J.Obj(
                 "id", L(k["id"]), "number", L(k["number"]), "date", S(k["date"]), "lastOrder", S(k["last_order_date"]), "user", S(k["last_modified_user"]),
                 "total", D(k["total"]), "remaining", D(k["remaining"]), "note", S(k["note"]),
-                "customer", ctEnt == null ? null : H.Obj(
+                "customer", ctEnt == null ? null : J.Obj(
                     "id", L(ctEnt["entity_id"]), "name", S(ctEnt["name"]),
                     "phone", Field(cc, "tel"), "address", tg.ContainsKey("Adres") ? tg["Adres"] : Field(cc, "adres|address"), "note", Field(cc, "^not")),
                 "payment", tg.ContainsKey("Ödeme") ? tg["Ödeme"] : "",
-                "courier", courier == null ? null : H.Obj("id", L(courier["entity_id"]), "name", S(courier["name"])),
-                "since", stl != null && H.S(stl, "sv").Length > 0 ? H.S(stl, "sv") : S(k["date"]));
+                "courier", courier == null ? null : J.Obj("id", L(courier["entity_id"]), "name", S(courier["name"])),
+                "since", stl != null && J.S(stl, "sv").Length > 0 ? J.S(stl, "sv") : S(k["date"]));
             (courier == null ? waiting : onRoad).Add(o);
         }
 
@@ -129,20 +128,20 @@ public static class Paket {
                 // Every onRoad entry has a non-null courier, so the cast and index cannot hit a
                 // null.
                 List<Dictionary<string, object>> mine = onRoad.Cast<Dictionary<string, object>>().Where(x => L(((Dictionary<string, object>)x["courier"])["id"]) == id).ToList();
-                couriers.Add(H.Obj("id", id, "name", S(a["name"]), "phone", Field(Cust(S(a["custom"])), "tel"),
+                couriers.Add(J.Obj("id", id, "name", S(a["name"]), "phone", Field(Cust(S(a["custom"])), "tel"),
                     "onRoad", mine.Count, "onRoadAmount", Math.Round(mine.Sum(x => D(x["remaining"])), 2),
                     "delivered", d == null ? 0L : L(d["n"]), "deliveredAmount", d == null ? 0d : Math.Round(D(d["amount"]), 2)));
             }
         }
 
-        return H.Obj("courierType", ct == null ? null : H.Obj("id", courierTypeId, "name", S(ct["name"]), "entityName", S(ct["entity_name"])),
+        return J.Obj("courierType", ct == null ? null : J.Obj("id", courierTypeId, "name", S(ct["name"]), "entityName", S(ct["entity_name"])),
             "waiting", waiting, "onRoad", onRoad, "couriers", couriers,
             "paymentTypes", db.All("SELECT id,name,color,is_cash,account_entity FROM payment_types WHERE active=1 ORDER BY sort,id").Select(p =>
-                (object)H.Obj("id", L(p["id"]), "name", S(p["name"]), "color", S(p["color"]), "isCash", L(p["is_cash"]) == 1, "account", L(p["account_entity"]) == 1)).ToList());
+                (object)J.Obj("id", L(p["id"]), "name", S(p["name"]), "color", S(p["color"]), "isCash", L(p["is_cash"]) == 1, "account", L(p["account_entity"]) == 1)).ToList());
     }
 
     private static List<long> Ids(Dictionary<string, object> b) {
-        return H.LL(H.Get(b, "ticketIds")).Select(x => Convert.ToInt64(x, CultureInfo.InvariantCulture)).Distinct().ToList();
+        return J.LL(J.Get(b, "ticketIds")).Select(x => Convert.ToInt64(x, CultureInfo.InvariantCulture)).Distinct().ToList();
     }
 
     // seçili açık paketleri tek işlemde paketçiye ata; paket durumu "Yolda" olur.
@@ -150,7 +149,7 @@ public static class Paket {
         TenantDb db = s.T;
         long ct = CourierTypeId(db);
         if (ct == 0) throw new PosError(400, "Paketçi varlık tipi tanımlı değil (Yönetim → Paketçiler).");
-        long cid = (long)H.Num(b, "courierId");
+        long cid = (long)J.Num(b, "courierId");
         List<long> ids = Ids(b);
         Dictionary<string, object> ce = db.Get("SELECT id,name,custom FROM entities WHERE id=? AND type_id=? AND active=1", cid, ct);
         if (ce == null) throw new PosError(404, "Paketçi bulunamadı.");
@@ -177,7 +176,7 @@ public static class Paket {
             return 0;
         });
         Adisyon.Audit(db, s, "Paketçiye verildi", S(ce["name"]) + ": " + n + " paket");
-        return H.Obj("ok", true, "count", n);
+        return J.Obj("ok", true, "count", n);
     }
 
     /// <summary>
@@ -196,7 +195,7 @@ public static class Paket {
             }
             return 0;
         });
-        return H.Obj("ok", true, "count", n);
+        return J.Obj("ok", true, "count", n);
     }
 
     // "Teslim Al" — seçili yoldaki paketlerin kalanını tahsil eder. Ödeme tipi verilmemişse paketin "Ödeme" etiketindeki
@@ -204,9 +203,9 @@ public static class Paket {
     public static Dictionary<string, object> Deliver(Session s, Dictionary<string, object> b) {
         s.Need("pay", "ödeme alma");
         TenantDb db = s.T;
-        double pf = H.Num(b, "paymentTypeId");
+        double pf = J.Num(b, "paymentTypeId");
         // A missing or non-finite paymentTypeId becomes 0, which selects the fallback chain below.
-        long ptId = H.Finite(pf) ? (long)pf : 0;
+        long ptId = J.Finite(pf) ? (long)pf : 0;
         List<long> ids = Ids(b);
         Dictionary<string, object> cash = db.Get("SELECT id FROM payment_types WHERE active=1 AND is_cash=1 ORDER BY sort,id LIMIT 1") ?? db.Get("SELECT id FROM payment_types WHERE active=1 ORDER BY sort,id LIMIT 1");
         if (ids.Count == 0) throw new PosError(400, "Önce yoldaki paket seçin.");
@@ -228,16 +227,16 @@ public static class Paket {
                 }
                 // A ticket with nothing remaining still goes through Pay with an empty list, which
                 // lets it close without adding a payment row.
-                List<object> pay = t.Remaining > 0 ? new List<object> { H.Obj("typeId", amtType, "amount", t.Remaining) } : new List<object>();
-                Dictionary<string, object> r = Adisyon.Pay(s, id, H.Obj("payments", pay));
+                List<object> pay = t.Remaining > 0 ? new List<object> { J.Obj("typeId", amtType, "amount", t.Remaining) } : new List<object>();
+                Dictionary<string, object> r = Adisyon.Pay(s, id, J.Obj("payments", pay));
                 // Pay runs outside this transaction, so the state is reloaded and rewritten
                 // afterwards; a ticket left open by a partial payment keeps its current Paket
                 // state instead of becoming "Teslim Edildi".
                 db.Tx(() => { Ticket t2 = Adisyon.Load(db, id); SetPaket(t2, t2.IsClosed ? "Teslim Edildi" : t2.State(StateName)); Adisyon.Store(db, t2); return 0; });
-                done.Add(H.Obj("id", id, "number", r["number"], "closed", r["isClosed"]));
-            } catch (PosError e) { errors.Add(H.Obj("id", id, "error", e.Message)); }
+                done.Add(J.Obj("id", id, "number", r["number"], "closed", r["isClosed"]));
+            } catch (PosError e) { errors.Add(J.Obj("id", id, "error", e.Message)); }
         }
-        return H.Obj("ok", errors.Count == 0, "done", done, "errors", errors);
+        return J.Obj("ok", errors.Count == 0, "done", done, "errors", errors);
     }
 
     // paketçi raporu. Varsayılan: verilen (yoksa en son) iş periyodunun paketleri + kapanmamış paketler;
@@ -251,14 +250,14 @@ public static class Paket {
         // work-period mode applies even if one end is given.
         bool range = from != null && System.Text.RegularExpressions.Regex.IsMatch(from, @"^\d{4}-\d{2}-\d{2}$") && to != null && System.Text.RegularExpressions.Regex.IsMatch(to, @"^\d{4}-\d{2}-\d{2}$");
         // No courier type, or neither a work period nor a valid range, gives an empty report.
-        if (ct == 0 || (wp == null && !range)) return H.Obj("couriers", new List<object>(), "workPeriod", null);
-        long wpW = wp == null ? 0 : L(wp["id"]), custId = App.CustomerType(db);
+        if (ct == 0 || (wp == null && !range)) return J.Obj("couriers", new List<object>(), "workPeriod", null);
+        long periodId = wp == null ? 0 : L(wp["id"]), custId = App.CustomerType(db);
         // In range mode the end date is moved one day forward and compared with "<", so a ticket
         // at any time on the end day is included, e.g. to=2024-05-31 gives t.date < 2024-06-01.
         List<Dictionary<string, object>> ts = range
             ? db.All("SELECT t.id,t.number,t.date,t.closed_at,t.total,t.remaining,t.is_closed,t.last_modified_user,t.tags,te.entity_id AS courier_id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.type_id=? AND t.date>=? AND t.date<? ORDER BY t.id",
                 ct, from, DateTime.ParseExact(to, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(1).ToString("yyyy-MM-dd"))
-            : db.All("SELECT t.id,t.number,t.date,t.closed_at,t.total,t.remaining,t.is_closed,t.last_modified_user,t.tags,te.entity_id AS courier_id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.type_id=? AND (t.wp_id=? OR t.is_closed=0) ORDER BY t.id", ct, wpW);
+            : db.All("SELECT t.id,t.number,t.date,t.closed_at,t.total,t.remaining,t.is_closed,t.last_modified_user,t.tags,te.entity_id AS courier_id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.type_id=? AND (t.wp_id=? OR t.is_closed=0) ORDER BY t.id", ct, periodId);
         // "0" keeps the IN list valid when no ticket matched; the ids are numbers from L.
         string idList = ts.Count == 0 ? "0" : string.Join(",", ts.Select(r => L(r["id"])));
         Dictionary<long, List<Dictionary<string, object>>> pays = db.All("SELECT ticket_id,name,amount FROM payments WHERE ticket_id IN (" + idList + ")")
@@ -274,20 +273,20 @@ public static class Paket {
             // Payment totals by name use closed tickets only and are rounded to 2 decimals after
             // each addition.
             foreach (Dictionary<string, object> t in mine.Where(r => L(r["is_closed"]) == 1)) if (pays.TryGetValue(L(t["id"]), out List<Dictionary<string, object>> lst)) foreach (Dictionary<string, object> p in lst) { string nm = S(p["name"]); pm.TryGetValue(nm, out double v); pm[nm] = Math.Round(v + D(p["amount"]), 2); }
-            couriers.Add(H.Obj(
+            couriers.Add(J.Obj(
                 "id", id, "name", S(a["name"]),
                 "delivered", mine.Count(r => L(r["is_closed"]) == 1), "deliveredAmount", Math.Round(mine.Where(r => L(r["is_closed"]) == 1).Sum(r => D(r["total"])), 2),
                 "onRoad", mine.Count(r => L(r["is_closed"]) == 0), "onRoadAmount", Math.Round(mine.Where(r => L(r["is_closed"]) == 0).Sum(r => D(r["remaining"])), 2),
-                "payments", pm.Select(kv => (object)H.Obj("name", kv.Key, "amount", kv.Value)).ToList(),
+                "payments", pm.Select(kv => (object)J.Obj("name", kv.Key, "amount", kv.Value)).ToList(),
                 "tickets", mine.Select(r => {
                     Dictionary<string, object> x; cust.TryGetValue(L(r["id"]), out x);
-                    return (object)H.Obj("id", L(r["id"]), "number", L(r["number"]), "date", S(r["date"]), "closedAt", S(r["closed_at"]), "total", D(r["total"]), "remaining", D(r["remaining"]),
+                    return (object)J.Obj("id", L(r["id"]), "number", L(r["number"]), "date", S(r["date"]), "closedAt", S(r["closed_at"]), "total", D(r["total"]), "remaining", D(r["remaining"]),
                         "closed", L(r["is_closed"]) == 1, "customer", x == null ? "" : S(x["name"]), "phone", x == null ? "" : Field(Cust(S(x["custom"])), "tel"),
                         "address", Tags(S(r["tags"])).ContainsKey("Adres") ? Tags(S(r["tags"]))["Adres"] : x == null ? "" : Field(Cust(S(x["custom"])), "adres|address"), "user", S(r["last_modified_user"]),
                         "payment", PayText(pays, L(r["id"]), S(r["tags"])));
                 }).ToList()));
         }
-        return H.Obj("couriers", couriers, "workPeriod", wp == null ? null : H.Obj("id", wpW, "start", S(wp["start_at"]), "end", S(wp["end_at"])), "from", range ? from : "", "to", range ? to : "");
+        return J.Obj("couriers", couriers, "workPeriod", wp == null ? null : J.Obj("id", periodId, "start", S(wp["start_at"]), "end", S(wp["end_at"])), "from", range ? from : "", "to", range ? to : "");
     }
 
     private static string PayText(Dictionary<long, List<Dictionary<string, object>>> pays, long id, string tags) {
