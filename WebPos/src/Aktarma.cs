@@ -323,7 +323,7 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
   var users=Rows(tb,"Users").ToDictionary(r=>L(r["Id"]),r=>S(r["Name"]));
   var customerTypes=new HashSet<long>(Rows(tb,"EntityTypes").Where(IsCustomerType).Select(r=>L(r["Id"])));
   var menuCodes=Rows(tb,"MenuItems").GroupBy(r=>L(r["Id"])).ToDictionary(g=>g.Key,g=>S(g.First()["GroupCode"]));
-  var periodMap=new Dictionary<long,long>();var ticketMap=new Dictionary<long,long>();var ticketUser=new Dictionary<long,long>();
+  var periodMap=new Dictionary<long,long>();var ticketMap=new Dictionary<long,long>();var ticketPeriod=new Dictionary<long,long>();
   foreach(var p in Rows(tb,"WorkPeriods").OrderBy(r=>L(r["Id"]))){
    var start=FieldString(p,"StartDate");var end=FieldString(p,"EndDate");
    // A work period without an end date ends at the latest ticket date at or after its start. With
@@ -354,8 +354,8 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
    var newId=T.Insert(@"INSERT INTO tickets(number,ticket_type_id,department_id,wp_id,date,last_order_date,last_payment_date,last_modified_user,
                     is_closed,is_locked,plain_sum,total,paid,remaining,note,tags,states,version,created_by,closed_at)
                     VALUES(?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)",L(Field(t,"TicketNumber")),L(Field(t,"TicketTypeId")),L(Field(t,"DepartmentId")),periodId,FieldString(t,"Date"),FieldString(t,"LastOrderDate"),FieldString(t,"LastPaymentDate"),FieldString(t,"LastModifiedUserName"),close?1:0,B(Field(t,"IsLocked"))?1:0,D(Field(t,"TotalAmountPreTax")),total,paid,remaining,FieldString(t,"Note"),ImportedStates(Field(t,"TicketTags"),true),ImportedStates(Field(t,"TicketStates"),false),L(Field(t,"TicketVersion")),FieldString(t,"CreatedUserName"),closedAt);
-   // ticketUser holds the period id of each source ticket. Payments use it as their wp_id.
-   ticketMap[oldId]=newId;ticketUser[oldId]=periodId;T.Run("INSERT INTO samba_imported_tickets(source_key,source_id,target_id) VALUES(?,?,?)",sourceKey,oldId,newId);
+   // ticketPeriod holds the period id of each source ticket. Payments use it as their wp_id.
+   ticketMap[oldId]=newId;ticketPeriod[oldId]=periodId;T.Run("INSERT INTO samba_imported_tickets(source_key,source_id,target_id) VALUES(?,?,?)",sourceKey,oldId,newId);
   }
   int oi=0;foreach(var o in orders.OrderBy(r=>L(r["Id"]))){
    // An order pointing at an unknown ticket throws, which rolls back the whole import.
@@ -371,7 +371,7 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
    // The user name comes from the source Users table when the UserId is known, otherwise from the
    // payment's UserName.
    var oldUser=L(Field(p,"UserId"));string user;if(!users.TryGetValue(oldUser,out user))user=FieldString(p,"UserName");
-   T.Insert("INSERT INTO payments(ticket_id,payment_type_id,name,amount,tendered,date,user,wp_id) VALUES(?,?,?,?,?,?,?,?)",ticketId,L(Field(p,"PaymentTypeId")),FieldString(p,"Name"),D(Field(p,"Amount")),D(Field(p,"TenderedAmount")),FieldString(p,"Date"),user,ticketUser[L(p["TicketId"])]);pi++;}
+   T.Insert("INSERT INTO payments(ticket_id,payment_type_id,name,amount,tendered,date,user,wp_id) VALUES(?,?,?,?,?,?,?,?)",ticketId,L(Field(p,"PaymentTypeId")),FieldString(p,"Name"),D(Field(p,"Amount")),D(Field(p,"TenderedAmount")),FieldString(p,"Date"),user,ticketPeriod[L(p["TicketId"])]);pi++;}
   int te=0,tx=0;foreach(var te1 in ticketEntities){
    // Ticket-entity links to unknown tickets are counted in tx and skipped instead of aborting.
    if(!ticketMap.TryGetValue(L(Field(te1,"Ticket_Id")),out var ticketId)){tx++;continue;}
@@ -530,7 +530,7 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
     long typeId;
     // An existing type with the same name and entity name, compared case-insensitively, is reused
     // instead of duplicated.
-    var dup=currentTypes.Cast<Dictionary<string,object>>().FirstOrDefault(x=>string.Equals(S(x["name"]),S(r["Name"]),StringComparison.OrdinalIgnoreCase)&&string.Equals(S(x["entity_name"]),S(r["EntityName"]),StringComparison.OrdinalIgnoreCase));
+    var dup=currentTypes.FirstOrDefault(x=>string.Equals(S(x["name"]),S(r["Name"]),StringComparison.OrdinalIgnoreCase)&&string.Equals(S(x["entity_name"]),S(r["EntityName"]),StringComparison.OrdinalIgnoreCase));
     if(dup!=null)typeId=L(dup["id"]);
     else{var fields=customFields.Where(x=>L(x["EntityTypeId"])==L(r["Id"])&&!B(x["Hidden"])).Select(x=>(object)J.Obj("name",S(x["Name"]),"type",S(x["Name"]).IndexOf("tel",StringComparison.OrdinalIgnoreCase)>=0?"phone":"text")).ToList();
      typeId=T.Insert("INSERT INTO entity_types(name,entity_name,fields,sort) VALUES(?,?,?,?)",S(r["Name"]),S(r["EntityName"]),J.Str(fields),L(r["SortOrder"]));
@@ -666,7 +666,7 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
   s.Need("manage","dışa aktarma");
   var tables=new Dictionary<string,object>();
   foreach(var t in Own)tables[t]=s.T.All("SELECT * FROM "+t).Cast<object>().ToList();
-  return J.Obj("format","ensaripos-v1","source","MimeroPOS Web 1.0.0","exportedAt",Schema.Now(),"tenant",s.T.Code,"tables",tables);
+  return J.Obj("format","ensaripos-v1","source","MimeroPOS Web "+App.Version,"exportedAt",Schema.Now(),"tenant",s.T.Code,"tables",tables);
  }
  static Dictionary<string,object> ImportOwn(Session s,Dictionary<string,object> tb){
   var T=s.T;var sum=new Dictionary<string,object>();
@@ -691,7 +691,7 @@ CREATE INDEX IF NOT EXISTS ix_tasks_type ON tasks(type, id);");Yazici.EnsureSche
    foreach(var pair in callerSettings)T.SetSetting(pair.Key,pair.Value);
    // Yedek kendi kullanıcı kümesini getirse kullanım yaptığı oturum hemen geçersiz kılmasın.
    if(me!=null)
-   {var roleId=T.Get("SELECT id FROM roles WHERE is_admin=1 ORDER BY id LIMIT 1");var rid=roleId==null?T.Insert("INSERT INTO roles(name,is_admin,perms) VALUES('Yönetici',1,?)",Seed.AllPerms):L(roleId["id"]);
+   {var role=T.Get("SELECT id FROM roles WHERE is_admin=1 ORDER BY id LIMIT 1");var rid=role==null?T.Insert("INSERT INTO roles(name,is_admin,perms) VALUES('Yönetici',1,?)",Seed.AllPerms):L(role["id"]);
     var existing=T.Get("SELECT id FROM users WHERE pin=?",S(me["pin"]));
     if(existing==null)T.Insert("INSERT INTO users(name,pin,role_id,active) VALUES(?,?,?,1)",S(me["name"])+" (MimeroPOS)",S(me["pin"]),rid);
     else T.Run("UPDATE users SET role_id=?,active=1 WHERE id=?",rid,L(existing["id"]));}
