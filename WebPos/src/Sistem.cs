@@ -66,7 +66,7 @@ namespace WebPos
             // Only tenants whose active flag is 1 count, so with every tenant deactivated "setup"
             // reports true.
             var tenants = Tenants.List().Where(t => Convert.ToInt64(t["active"]) == 1).ToList();
-            return J.Obj("version", "1.0.0", "setup", tenants.Count == 0,
+            return J.Obj("version", App.Version, "setup", tenants.Count == 0,
                 "local", IsLocal(r),
                 "demo", tenants.Any(t => Convert.ToString(t["code"]) == "demo"),
                 "single", tenants.Count == 1 ? J.Obj("code", Convert.ToString(tenants[0]["code"]), "name", Convert.ToString(tenants[0]["name"])) : null,
@@ -262,7 +262,7 @@ namespace WebPos
             var existing = Tenants.List();
             MssqlVt.EnsureDb(cfg.ServerCs(), cfg.MasterDb);
             var mdb = new MssqlVt(cfg.Cs(cfg.MasterDb));
-            mdb.Exec(@"CREATE TABLE IF NOT EXISTS tenants(id INTEGER PRIMARY KEY, code TEXT UNIQUE NOT NULL COLLATE NOCASE, name TEXT, created_at TEXT, active INTEGER DEFAULT 1, plan TEXT DEFAULT '');");
+            mdb.Exec(Tenants.MasterDdl);
             var hasAny = mdb.All("SELECT code FROM tenants").Select(r => Convert.ToString(r["code"])).ToList();
             if (hasAny.Count > 0 && !overwrite) throw new PosError(409, "Hedef SQL Server'da zaten işletme var (" + string.Join(", ", hasAny) + "). Üzerine yazmak için onaylayın.");
             var report = new List<object>();
