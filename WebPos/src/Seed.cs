@@ -35,11 +35,11 @@ namespace WebPos
                 long etMasa = t.Insert("INSERT INTO entity_types(name,entity_name,fields,sort) VALUES('Masalar','Masa','[]',1)");
                 long etMus = t.Insert("INSERT INTO entity_types(name,entity_name,fields,sort) VALUES('Müşteriler','Müşteri',?,2)",
                     J.Str(new List<object> {
-                      J.Obj(new object[] { "name", "Telefon", "type", "phone" }),
-                      J.Obj(new object[] { "name", "Adres", "type", "text" }),
-                      J.Obj(new object[] { "name", "Not", "type", "text" }) }));
+                      J.Obj("name", "Telefon", "type", "phone"),
+                      J.Obj("name", "Adres", "type", "text"),
+                      J.Obj("name", "Not", "type", "text") }));
                 long etPaketci = t.Insert("INSERT INTO entity_types(name,entity_name,fields,sort) VALUES('Paketçiler','Paketçi',?,3)",
-                    J.Str(new List<object> { J.Obj(new object[] { "name", "Telefon", "type", "phone" }) }));
+                    J.Str(new List<object> { J.Obj("name", "Telefon", "type", "phone") }));
 
                 // entity_types holds entity type ids as a comma-separated string. The walk-in type
                 // has none, so it gets an empty string.
@@ -135,7 +135,7 @@ namespace WebPos
                 // returns null, so repeated upgrades add one courier type at most.
                 var ct = Paket.CourierType(t);
                 long etPaketci = ct != null ? Convert.ToInt64(ct["id"]) : t.Insert("INSERT INTO entity_types(name,entity_name,fields,sort) VALUES('Paketçiler','Paketçi',?,3)",
-                    J.Str(new List<object> { J.Obj(new object[] { "name", "Telefon", "type", "phone" }) }));
+                    J.Str(new List<object> { J.Obj("name", "Telefon", "type", "phone") }));
                 foreach (var r in paket) {
                     long id=Convert.ToInt64(r["id"]); string tyn=Convert.ToString(r["entity_types"]);
                     // Wrapping both sides in commas makes the test match whole ids only: with id
@@ -160,20 +160,20 @@ namespace WebPos
             {
                 // These lookups go by the names Minimal just inserted. Renaming a role, entity
                 // type or ticket type there makes Get return null, and indexing it fails.
-                long rGarson = Convert.ToInt64(t.Get("SELECT id FROM roles WHERE name='Garson'", new object[0])["id"]);
-                long rKasiyer = Convert.ToInt64(t.Get("SELECT id FROM roles WHERE name='Kasiyer'", new object[0])["id"]);
-                t.Insert("INSERT INTO users(name,pin,role_id) VALUES('Ali Garson','1111',?)", new object[] { rGarson });
-                t.Insert("INSERT INTO users(name,pin,role_id) VALUES('Ayşe Kasa','2222',?)", new object[] { rKasiyer });
+                long rGarson = Convert.ToInt64(t.Get("SELECT id FROM roles WHERE name='Garson'")["id"]);
+                long rKasiyer = Convert.ToInt64(t.Get("SELECT id FROM roles WHERE name='Kasiyer'")["id"]);
+                t.Insert("INSERT INTO users(name,pin,role_id) VALUES('Ali Garson','1111',?)", rGarson);
+                t.Insert("INSERT INTO users(name,pin,role_id) VALUES('Ayşe Kasa','2222',?)", rKasiyer);
 
-                long soloMenu = Convert.ToInt64(t.Get("SELECT id FROM screen_menus LIMIT 1", new object[0])["id"]);
+                long soloMenu = Convert.ToInt64(t.Get("SELECT id FROM screen_menus LIMIT 1")["id"]);
 
                 // mod grupları
                 Func<string,int,int,string[][],long> group = delegate(string name, int min, int max, string[][] tags)
                 {
-                    long g = t.Insert("INSERT INTO tag_groups(name,min_sel,max_sel,sort) VALUES(?,?,?,?)", new object[] { name, min, max, 0 });
+                    long g = t.Insert("INSERT INTO tag_groups(name,min_sel,max_sel,sort) VALUES(?,?,?,?)", name, min, max, 0);
                     int s = 0;
                     foreach (var tg in tags) t.Insert("INSERT INTO tags(group_id,name,price,sort) VALUES(?,?,?,?)",
-                        new object[] { g, tg[0], double.Parse(tg[1], System.Globalization.CultureInfo.InvariantCulture), s++ });
+                        g, tg[0], double.Parse(tg[1], System.Globalization.CultureInfo.InvariantCulture), s++);
                     return g;
                 };
                 long gPismis = group("Pişirme", 0, 1, new[] { new[] { "Az Pişmiş", "0" }, new[] { "Orta", "0" }, new[] { "İyi Pişmiş", "0" } });
@@ -199,7 +199,7 @@ namespace WebPos
                 int co = 0;
                 foreach (var k in cats)
                 {
-                    long cid = t.Insert("INSERT INTO sm_categories(menu_id,name,color,sort) VALUES(?,?,?,?)", new object[] { soloMenu, k.n, k.c, co++ });
+                    long cid = t.Insert("INSERT INTO sm_categories(menu_id,name,color,sort) VALUES(?,?,?,?)", soloMenu, k.n, k.c, co++);
                     int io = 0;
                     foreach (var it in k.items)
                     {
@@ -208,27 +208,27 @@ namespace WebPos
                         // Porsiyon" at 450. The comma belongs to the name, and the price after the
                         // colon has no separator.
                         var sp = it.Split('|');
-                        long mid = t.Insert("INSERT INTO menu_items(name,group_code) VALUES(?,?)", new object[] { sp[0], k.n });
-                        t.Insert("INSERT INTO portions(menu_item_id,name,price,sort) VALUES(?,'Normal',?,0)", new object[] { mid, double.Parse(sp[1], System.Globalization.CultureInfo.InvariantCulture) });
+                        long mid = t.Insert("INSERT INTO menu_items(name,group_code) VALUES(?,?)", sp[0], k.n);
+                        t.Insert("INSERT INTO portions(menu_item_id,name,price,sort) VALUES(?,'Normal',?,0)", mid, double.Parse(sp[1], System.Globalization.CultureInfo.InvariantCulture));
                         // Extra portions take sort 2 and up, while Normal is 0, so Normal always
                         // comes first.
                         for (int i = 2; i < sp.Length; i++)
                         {
                             var pe = sp[i].Split(':');
                             t.Insert("INSERT INTO portions(menu_item_id,name,price,sort) VALUES(?,?,?,?)",
-                                new object[] { mid, pe[0], double.Parse(pe[1], System.Globalization.CultureInfo.InvariantCulture), i });
+                                mid, pe[0], double.Parse(pe[1], System.Globalization.CultureInfo.InvariantCulture), i);
                         }
-                        t.Insert("INSERT INTO sm_items(category_id,menu_item_id,sort) VALUES(?,?,?)", new object[] { cid, mid, io++ });
+                        t.Insert("INSERT INTO sm_items(category_id,menu_item_id,sort) VALUES(?,?,?)", cid, mid, io++);
                         // Sugar options attach to single items by menu_item_id, not to a whole
                         // group.
                         if (sp[0] == "Çay" || sp[0] == "Türk Kahvesi")
-                            t.Insert("INSERT INTO tag_maps(group_id,menu_item_id) VALUES(?,?)", new object[] { gSeker, mid });
+                            t.Insert("INSERT INTO tag_maps(group_id,menu_item_id) VALUES(?,?)", gSeker, mid);
                     }
                 }
 
-                long etTables = Convert.ToInt64(t.Get("SELECT id FROM entity_types WHERE name='Masalar'", new object[0])["id"]);
-                long etCus = Convert.ToInt64(t.Get("SELECT id FROM entity_types WHERE name='Müşteriler'", new object[0])["id"]);
-                long ttAdisyon = Convert.ToInt64(t.Get("SELECT id FROM ticket_types WHERE name='Adisyon'", new object[0])["id"]);
+                long etTables = Convert.ToInt64(t.Get("SELECT id FROM entity_types WHERE name='Masalar'")["id"]);
+                long etCus = Convert.ToInt64(t.Get("SELECT id FROM entity_types WHERE name='Müşteriler'")["id"]);
+                long ttAdisyon = Convert.ToInt64(t.Get("SELECT id FROM ticket_types WHERE name='Adisyon'")["id"]);
                 // salonlar
                 var zones = new[] {
                     new { n = "Salon", p = "S", k = 16 },
@@ -239,15 +239,15 @@ namespace WebPos
                 foreach (var z in zones)
                 {
                     long scTables = t.Insert("INSERT INTO entity_screens(name,type_id,ticket_type_id,mode,columns,sort) VALUES(?,?,?,'grid',8,?)",
-                        new object[] { z.n, etTables, ttAdisyon, so++ });
+                        z.n, etTables, ttAdisyon, so++);
                     // Table names are the zone prefix plus a number (S1 to S16, B1 to B10, T1 to
                     // T6). The numbers restart in each zone, and zone screens are sorted 0, 1, 2.
                     for (int i = 1; i <= z.k; i++)
                     {
                         long id = t.Insert("INSERT INTO entities(type_id,name,created_at) VALUES(?,?,?)",
-                            new object[] { etTables, z.p + i, Schema.Now() });
+                            etTables, z.p + i, Schema.Now());
                         t.Run("INSERT INTO screen_entities(screen_id,entity_id,sort) VALUES(?,?,?)",
-                            new object[] { scTables, id, i });
+                            scTables, id, i);
                     }
                 }
 
@@ -259,18 +259,18 @@ namespace WebPos
                 foreach (var cc in cust) { var sp = cc.Split('|');
                     // Custom field keys must match the field names in the customer entity type:
                     // Telefon, Adres and Not.
-                    t.Insert("INSERT INTO entities(type_id,name,custom,created_at) VALUES(?,?,?,?)", new object[] { etCus, sp[0],
-                        J.Str(J.Obj("Telefon", sp[1], "Adres", sp[2], "Not", "")), Schema.Now() }); }
+                    t.Insert("INSERT INTO entities(type_id,name,custom,created_at) VALUES(?,?,?,?)", etCus, sp[0],
+                        J.Str(J.Obj("Telefon", sp[1], "Adres", sp[2], "Not", "")), Schema.Now()); }
 
                 // Demo online ödeme türleri açık gelsin
                 t.Run("UPDATE payment_types SET active=1 WHERE name IN ('Sodexo','Multinet','Yemeksepeti Online','Getir Online','IBAN / Havale')");
 
                 // Demo paketçiler
-                long etPaketci = Convert.ToInt64(t.Get("SELECT id FROM entity_types WHERE name='Paketçiler'", new object[0])["id"]);
+                long etPaketci = Convert.ToInt64(t.Get("SELECT id FROM entity_types WHERE name='Paketçiler'")["id"]);
                 foreach (var pc in new[] { "Paketçi 1|05550000101", "Paketçi 2|05550000102", "Paketçi 3|05550000103" })
                 { var sp = pc.Split('|');
-                    t.Insert("INSERT INTO entities(type_id,name,custom,created_at) VALUES(?,?,?,?)", new object[] { etPaketci, sp[0],
-                        J.Str(J.Obj("Telefon", sp[1])), Schema.Now() }); }
+                    t.Insert("INSERT INTO entities(type_id,name,custom,created_at) VALUES(?,?,?,?)", etPaketci, sp[0],
+                        J.Str(J.Obj("Telefon", sp[1])), Schema.Now()); }
 
                 // Sets the name again, though Minimal already stored it.
                 t.SetSetting("name", "Demo Restoran");

@@ -63,8 +63,8 @@ namespace WebPos
         public static void Handle(Alfa.Req req, Alfa.Res res)
         {
             try { Route(req, res); }
-            catch (PosError pe) { res.Headers.Clear(); res.Body.SetLength(0); res.Json(pe.Status, Alfa.J.Obj(new object[] { "error", pe.Message })); }
-            catch (Exception e) { Alfa.Log.Write("HATA " + req.Method + " " + req.Path + ": " + e); res.Headers.Clear(); res.Body.SetLength(0); res.Json(500, Alfa.J.Obj(new object[] { "error", e.Message })); }
+            catch (PosError pe) { res.Headers.Clear(); res.Body.SetLength(0); res.Json(pe.Status, Alfa.J.Obj("error", pe.Message)); }
+            catch (Exception e) { Alfa.Log.Write("HATA " + req.Method + " " + req.Path + ": " + e); res.Headers.Clear(); res.Body.SetLength(0); res.Json(500, Alfa.J.Obj("error", e.Message)); }
         }
 
         private static Session Auth(Alfa.Req req)
@@ -98,7 +98,7 @@ namespace WebPos
 
         private static void Changed(Session s, object ticket)
         {
-            Hub.Publish(s.T.Code, "tickets", Alfa.J.Obj(new object[] { "by", s.UserName, "ticket", ticket }));
+            Hub.Publish(s.T.Code, "tickets", Alfa.J.Obj("by", s.UserName, "ticket", ticket));
         }
     }
 }

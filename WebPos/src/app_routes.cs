@@ -25,8 +25,8 @@ namespace WebPos
             {
                 res.SetHeader("Access-Control-Allow-Origin", "*");
                 Dictionary<string, object> tn = Tenants.Find(req.Q("code")) ?? Tenants.Default();
-                if (tn == null || L(tn["active"]) != 1) { res.Json(404, Alfa.J.Obj(new object[] { "error", "İşletme bulunamadı." })); return; }
-                res.Json(200, Alfa.J.Obj(new object[] { "code", S(tn["code"]), "name", S(tn["name"]), "app", "MimeroPOS Web" }));
+                if (tn == null || L(tn["active"]) != 1) { res.Json(404, Alfa.J.Obj("error", "İşletme bulunamadı.")); return; }
+                res.Json(200, Alfa.J.Obj("code", S(tn["code"]), "name", S(tn["name"]), "app", "MimeroPOS Web"));
                 return;
             }
 
@@ -45,7 +45,7 @@ namespace WebPos
                 foreach (string p in S(u["perms"]).Split(',')) if (p.Trim().Length > 0) s.Perms.Add(p.Trim());
                 _sessions[s.Token] = s;
                 foreach (KeyValuePair<string, Session> x in _sessions.Where(x => x.Value.Exp < DateTime.UtcNow).ToList()) { Session o; _sessions.TryRemove(x.Key, out o); }
-                res.Json(200, Alfa.J.Obj(new object[] { "token", s.Token, "tenant", S(tn["code"]), "tenantName", S(tn["name"]), "me", Me(s) }));
+                res.Json(200, Alfa.J.Obj("token", s.Token, "tenant", S(tn["code"]), "tenantName", S(tn["name"]), "me", Me(s)));
                 return;
             }
 
@@ -76,10 +76,10 @@ namespace WebPos
                 return;
             }
 
-            if (path == "/api/logout" && post) { Session x; _sessions.TryRemove(se.Token, out x); res.Json(200, Alfa.J.Obj(new object[] { "ok", true })); return; }
+            if (path == "/api/logout" && post) { Session x; _sessions.TryRemove(se.Token, out x); res.Json(200, Alfa.J.Obj("ok", true)); return; }
             if (path == "/api/bootstrap") { res.Json(200, Bootstrap(se)); return; }
-            if (path == "/api/screen") { res.Json(200, Alfa.J.Obj(new object[] { "items", Adisyon.ScreenState(T, L(req.Q("id"))) })); return; }
-            if (path == "/api/tickets/open") { long ty; long.TryParse(req.Q("type"), out ty); res.Json(200, Alfa.J.Obj(new object[] { "tickets", Adisyon.OpenTickets(T, ty) })); return; }
+            if (path == "/api/screen") { res.Json(200, Alfa.J.Obj("items", Adisyon.ScreenState(T, L(req.Q("id"))))); return; }
+            if (path == "/api/tickets/open") { long ty; long.TryParse(req.Q("type"), out ty); res.Json(200, Alfa.J.Obj("tickets", Adisyon.OpenTickets(T, ty))); return; }
             if (path == "/api/ticket") { res.Json(200, Adisyon.ToJson(Adisyon.Load(T, L(req.Q("id"))))); return; }
 
             // ---------- Bilgi ekranı (widget düzeni)
@@ -91,9 +91,9 @@ namespace WebPos
                 List<object> widgets = T.All("SELECT data FROM samba_cfg WHERE tbl='Widgets'").Select(r => Alfa.J.DD(Alfa.J.Parse(S(r["data"])))).Where(w => Alfa.J.Num(w, "EntityScreenId") == sid).Select(w =>
                 {
                     object props; try { props = Alfa.J.Parse(Alfa.J.S(w, "Properties").Length > 0 ? Alfa.J.S(w, "Properties") : "{}"); } catch { props = new Dictionary<string, object>(); }
-                    return (object)Alfa.J.Obj(new object[] { "uid", Alfa.J.S(w, "UniqueId"), "type", Alfa.J.S(w, "CreatorName"), "name", Alfa.J.S(w, "Name"), "x", Alfa.J.Num(w, "XLocation"), "y", Alfa.J.Num(w, "YLocation"), "w", Alfa.J.Num(w, "Width"), "h", Alfa.J.Num(w, "Height"), "z", Alfa.J.Num(w, "Zindex"), "props", props });
+                    return (object)Alfa.J.Obj("uid", Alfa.J.S(w, "UniqueId"), "type", Alfa.J.S(w, "CreatorName"), "name", Alfa.J.S(w, "Name"), "x", Alfa.J.Num(w, "XLocation"), "y", Alfa.J.Num(w, "YLocation"), "w", Alfa.J.Num(w, "Width"), "h", Alfa.J.Num(w, "Height"), "z", Alfa.J.Num(w, "Zindex"), "props", props);
                 }).ToList();
-                res.Json(200, Alfa.J.Obj(new object[] { "id", L(s["id"]), "name", S(s["name"]), "mode", S(s["mode"]), "typeId", L(s["type_id"]), "ticketTypeId", L(s["ticket_type_id"]), "layout", S(s["layout"]), "bg", S(s["bg"]), "widgets", widgets }));
+                res.Json(200, Alfa.J.Obj("id", L(s["id"]), "name", S(s["name"]), "mode", S(s["mode"]), "typeId", L(s["type_id"]), "ticketTypeId", L(s["ticket_type_id"]), "layout", S(s["layout"]), "bg", S(s["bg"]), "widgets", widgets));
                 return;
             }
 
@@ -119,7 +119,7 @@ namespace WebPos
                 if (T.Get("SELECT id FROM users WHERE pin=? AND id<>?", np, se.UserId) != null) { Fail(ipk); Fail(Ip(req)); throw new PosError(400, "Bu PIN başka bir kullanıcıda var."); }
                 T.Run("UPDATE users SET pin=? WHERE id=?", np, se.UserId);
                 Adisyon.Audit(T, se, "PIN değiştirildi", se.UserName);
-                res.Json(200, Alfa.J.Obj(new object[] { "ok", true }));
+                res.Json(200, Alfa.J.Obj("ok", true));
                 return;
             }
 
@@ -130,7 +130,7 @@ namespace WebPos
                 string kind = Alfa.J.S(b, "kind");
                 bool ok = kind == "kitchen" ? Yazici.Kitchen(T, t, t.Orders.Where(o => o.Locked).ToList(), se.UserName) > 0
                         : Yazici.Bill(T, t, se.UserName, kind == "receipt");
-                res.Json(200, Alfa.J.Obj(new object[] { "ok", ok }));
+                res.Json(200, Alfa.J.Obj("ok", ok));
                 return;
             }
 
@@ -145,11 +145,9 @@ namespace WebPos
                     .GroupBy(r => L(r["ticket_id"])).ToDictionary(g => g.Key, g => string.Join(", ", g.Select(x => S(x["name"])).Distinct()));
                 Dictionary<string, object> agg = T.Get("SELECT COUNT(*) AS n, SUM(t.total) AS total FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.entity_id=? AND t.is_closed=1", id);
                 Dictionary<string, object> acct = T.Get("SELECT SUM(p.amount) AS a FROM payments p JOIN payment_types pt ON pt.id=p.payment_type_id JOIN ticket_entities te ON te.ticket_id=p.ticket_id WHERE te.entity_id=? AND pt.account_entity=1", id);
-                res.Json(200, Alfa.J.Obj(new object[] {
-                    "entity", Alfa.J.Obj(new object[] { "id", L(e["id"]), "name", S(e["name"]), "custom", Alfa.J.Parse(S(e["custom"]).Length > 0 ? S(e["custom"]) : "{}") }),
+                res.Json(200, Alfa.J.Obj("entity", Alfa.J.Obj("id", L(e["id"]), "name", S(e["name"]), "custom", Alfa.J.Parse(S(e["custom"]).Length > 0 ? S(e["custom"]) : "{}")),
                     "count", L(agg["n"]), "total", D(agg["total"]), "account", D(acct["a"]),
-                    "tickets", rows.Select(r => { string pm; pays.TryGetValue(L(r["id"]), out pm); return Alfa.J.Obj(new object[] { "id", L(r["id"]), "number", L(r["number"]), "date", S(r["date"]), "total", D(r["total"]), "remaining", D(r["remaining"]), "closed", L(r["is_closed"]) == 1, "payments", pm ?? "" }); }).ToList()
-                }));
+                    "tickets", rows.Select(r => { string pm; pays.TryGetValue(L(r["id"]), out pm); return Alfa.J.Obj("id", L(r["id"]), "number", L(r["number"]), "date", S(r["date"]), "total", D(r["total"]), "remaining", D(r["remaining"]), "closed", L(r["is_closed"]) == 1, "payments", pm ?? ""); }).ToList()));
                 return;
             }
 
@@ -167,11 +165,11 @@ namespace WebPos
                 {
                     List<Dictionary<string, object>> orders = T.All("SELECT o.id,o.ticket_id,o.name,o.portion,o.qty,o.price,o.states,o.user,o.date,t.number FROM orders o JOIN tickets t ON t.id=o.ticket_id WHERE o.states LIKE ? AND t.date>=? AND t.date<? ORDER BY o.id DESC LIMIT 500",
                         kind == "void" ? "%\"Void\"%" : "%\"Gift\"%", from, to2);
-                    res.Json(200, Alfa.J.Obj(new object[] { "kind", kind, "from", from, "to", to, "orders", orders.Select(o =>
+                    res.Json(200, Alfa.J.Obj("kind", kind, "from", from, "to", to, "orders", orders.Select(o =>
                     {
                         Dictionary<string, object> gs = Alfa.J.LL(Alfa.J.Parse(S(o["states"]).Length > 0 ? S(o["states"]) : "[]")).Select(Alfa.J.DD).FirstOrDefault(x => Alfa.J.S(x, "s") == "GStatus");
-                        return (object)Alfa.J.Obj(new object[] { "id", L(o["id"]), "ticketId", L(o["ticket_id"]), "number", L(o["number"]), "name", S(o["name"]), "portion", S(o["portion"]), "qty", D(o["qty"]), "amount", Math.Round(D(o["qty"]) * D(o["price"]), 2), "reason", gs == null ? "" : Alfa.J.S(gs, "sv"), "user", S(o["user"]), "date", S(o["date"]) });
-                    }).ToList() }));
+                        return (object)Alfa.J.Obj("id", L(o["id"]), "ticketId", L(o["ticket_id"]), "number", L(o["number"]), "name", S(o["name"]), "portion", S(o["portion"]), "qty", D(o["qty"]), "amount", Math.Round(D(o["qty"]) * D(o["price"]), 2), "reason", gs == null ? "" : Alfa.J.S(gs, "sv"), "user", S(o["user"]), "date", S(o["date"]));
+                    }).ToList()));
                     return;
                 }
 
@@ -186,10 +184,10 @@ namespace WebPos
                     .GroupBy(r => L(r["ticket_id"])).ToDictionary(g => g.Key, g => string.Join(", ", g.Select(x => S(x["name"]))));
                 Dictionary<long, string> pays = T.All("SELECT ticket_id,name FROM payments WHERE ticket_id IN (" + idList + ")")
                     .GroupBy(r => L(r["ticket_id"])).ToDictionary(g => g.Key, g => string.Join(", ", g.Select(x => S(x["name"])).Distinct()));
-                res.Json(200, Alfa.J.Obj(new object[] { "kind", kind, "from", from, "to", to, "tickets", rows.Select(r =>
+                res.Json(200, Alfa.J.Obj("kind", kind, "from", from, "to", to, "tickets", rows.Select(r =>
                 {
                     string en; ents.TryGetValue(L(r["id"]), out en); string py; pays.TryGetValue(L(r["id"]), out py);
-                    return (object)Alfa.J.Obj(new object[] { "id", L(r["id"]), "number", L(r["number"]), "date", S(r["date"]), "type", S(r["tname"]), "entities", en ?? "", "total", D(r["total"]), "remaining", D(r["remaining"]), "closed", L(r["is_closed"]) == 1, "user", S(r["last_modified_user"]), "payments", py ?? "" }); }).ToList() }));
+                    return (object)Alfa.J.Obj("id", L(r["id"]), "number", L(r["number"]), "date", S(r["date"]), "type", S(r["tname"]), "entities", en ?? "", "total", D(r["total"]), "remaining", D(r["remaining"]), "closed", L(r["is_closed"]) == 1, "user", S(r["last_modified_user"]), "payments", py ?? ""); }).ToList()));
                 return;
             }
 
@@ -203,7 +201,7 @@ namespace WebPos
             {
                 int limit = (int)Math.Max(1, Math.Min(200, L(req.Q("limit") ?? "60")));
                 List<Dictionary<string, object>> calls = T.All("SELECT c.id,c.phone,c.date,c.device,c.entity_id,IFNULL(e.name,'') AS name,IFNULL(e.custom,'') AS custom,(SELECT COUNT(*) FROM ticket_entities te WHERE te.entity_id=c.entity_id AND c.entity_id>0) AS orders FROM calls c LEFT JOIN entities e ON e.id=c.entity_id AND e.type_id=? ORDER BY c.id DESC LIMIT ?", CustomerType(T), limit);
-                res.Json(200, Alfa.J.Obj(new object[]{"calls",calls.Select(r=>(object)Alfa.J.Obj(new object[]{"id",L(r["id"]),"phone",S(r["phone"]),"date",S(r["date"]),"device",S(r["device"]),"orders",L(r["orders"]),"customer",L(r["entity_id"])>0&&S(r["name"]).Length>0?Alfa.J.Obj(new object[]{"id",L(r["entity_id"]),"name",S(r["name"]),"custom",Alfa.J.Parse(S(r["custom"]).Length>0?S(r["custom"]):"{}")}):null})).ToList()}));
+                res.Json(200, Alfa.J.Obj("calls",calls.Select(r=>(object)Alfa.J.Obj("id",L(r["id"]),"phone",S(r["phone"]),"date",S(r["date"]),"device",S(r["device"]),"orders",L(r["orders"]),"customer",L(r["entity_id"])>0&&S(r["name"]).Length>0?Alfa.J.Obj("id",L(r["entity_id"]),"name",S(r["name"]),"custom",Alfa.J.Parse(S(r["custom"]).Length>0?S(r["custom"]):"{}")):null)).ToList()));
                 return;
             }
 
@@ -211,13 +209,13 @@ namespace WebPos
             if (path == "/api/tickets/lister")
             {
                 string lst = req.Q("state") ?? ""; long lt = L(req.Q("type"));
-                List<object> @out = new List<object>();
+                List<object> tickets = new List<object>();
                 foreach (Dictionary<string, object> r in T.All("SELECT id, states FROM tickets WHERE is_closed=0" + (lt > 0 ? " AND ticket_type_id=" + lt : "") + " ORDER BY id"))
                 {
                     if (lst.Length > 0 && lst != "***" && !S(r["states"]).Contains("\"" + lst.Replace("\"", "") + "\"")) continue;
-                    @out.Add(Adisyon.ToJson(Adisyon.Load(T, L(r["id"]))));
+                    tickets.Add(Adisyon.ToJson(Adisyon.Load(T, L(r["id"]))));
                 }
-                res.Json(200, Alfa.J.Obj(new object[] { "tickets", @out }));
+                res.Json(200, Alfa.J.Obj("tickets", tickets));
                 return;
             }
 
@@ -228,16 +226,16 @@ namespace WebPos
                 {
                     Dictionary<string, object> b = req.JsonBody();
                     T.SetSetting("ps_" + Alfa.J.S(b, "name"), Alfa.J.Clip(Alfa.J.S(b, "value"), 1000));
-                    res.Json(200, Alfa.J.Obj(new object[] { "ok", true }));
+                    res.Json(200, Alfa.J.Obj("ok", true));
                 }
-                else res.Json(200, Alfa.J.Obj(new object[] { "name", name, "value", T.Setting("ps_" + name, "") }));
+                else res.Json(200, Alfa.J.Obj("name", name, "value", T.Setting("ps_" + name, "")));
                 return;
             }
 
             if (path == "/api/tickets/by-entity")
             {
                 List<Dictionary<string, object>> rows = T.All("SELECT t.id FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE t.is_closed=0 AND te.entity_id=? ORDER BY t.id", L(req.Q("entityId")));
-                res.Json(200, Alfa.J.Obj(new object[] { "tickets", rows.Select(r => Adisyon.ToJson(Adisyon.Load(T, L(r["id"])))).ToList() }));
+                res.Json(200, Alfa.J.Obj("tickets", rows.Select(r => Adisyon.ToJson(Adisyon.Load(T, L(r["id"])))).ToList()));
                 return;
             }
 
@@ -321,7 +319,7 @@ namespace WebPos
                     : !phoneish
                         ? T.All("SELECT id,name,custom,notes FROM entities WHERE type_id=? AND active=1 AND (name LIKE ? OR custom LIKE ?) ORDER BY name LIMIT 50", typeId, "%" + q + "%", "%" + q + "%")
                         : T.All("SELECT id,name,custom,notes FROM entities WHERE type_id=? AND active=1 AND REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(custom,' ',''),'-',''),'(',''),')',''),'.','') LIKE ? ORDER BY name LIMIT 50", typeId, "%" + Digits(digits) + "%");
-                res.Json(200, Alfa.J.Obj(new object[] { "entities", rows.Select(r => Alfa.J.Obj(new object[] { "id", L(r["id"]), "name", S(r["name"]), "custom", Alfa.J.Parse(S(r["custom"]) == "" ? "{}" : S(r["custom"])), "notes", S(r["notes"]) })).ToList() }));
+                res.Json(200, Alfa.J.Obj("entities", rows.Select(r => Alfa.J.Obj("id", L(r["id"]), "name", S(r["name"]), "custom", Alfa.J.Parse(S(r["custom"]) == "" ? "{}" : S(r["custom"])), "notes", S(r["notes"]))).ToList()));
                 return;
             }
             if (path == "/api/entities/save" && post)
@@ -335,7 +333,7 @@ namespace WebPos
                 string custom = Alfa.J.Str(Alfa.J.DD(Alfa.J.Get(b, "custom")));
                 if (id > 0) T.Run("UPDATE entities SET name=?,custom=?,notes=? WHERE id=? AND type_id=?", name, custom, Alfa.J.S(b, "notes"), id, typeId);
                 else id = T.Insert("INSERT INTO entities(type_id,name,custom,notes,created_at) VALUES(?,?,?,?,?)", typeId, name, custom, Alfa.J.S(b, "notes"), Schema.Now());
-                res.Json(200, Alfa.J.Obj(new object[] { "id", id, "name", name }));
+                res.Json(200, Alfa.J.Obj("id", id, "name", name));
                 return;
             }
 
@@ -345,8 +343,8 @@ namespace WebPos
                 se.Need("workperiod", "gün başı");
                 if (T.Get("SELECT id FROM work_periods WHERE end_at IS NULL") != null) throw new PosError(409, "Gün zaten açık.");
                 T.Insert("INSERT INTO work_periods(start_at,start_by,start_desc) VALUES(?,?,?)", Schema.Now(), se.UserName, Alfa.J.S(req.JsonBody(), "desc"));
-                Hub.Publish(T.Code, "workperiod", Alfa.J.Obj(new object[] { "open", true }));
-                res.Json(200, Alfa.J.Obj(new object[] { "ok", true }));
+                Hub.Publish(T.Code, "workperiod", Alfa.J.Obj("open", true));
+                res.Json(200, Alfa.J.Obj("ok", true));
                 return;
             }
             if (path == "/api/workperiod/end" && post)
@@ -357,8 +355,8 @@ namespace WebPos
                 Dictionary<string, object> open = T.Get("SELECT COUNT(*) AS n FROM tickets WHERE is_closed=0");
                 if (L(open["n"]) > 0) throw new PosError(409, L(open["n"]) + " açık adisyon var. Gün sonu için tüm adisyonlar kapatılmalı.");
                 T.Run("UPDATE work_periods SET end_at=?,end_by=?,end_desc=? WHERE id=?", Schema.Now(), se.UserName, Alfa.J.S(req.JsonBody(), "desc"), wp["id"]);
-                Hub.Publish(T.Code, "workperiod", Alfa.J.Obj(new object[] { "open", false }));
-                res.Json(200, Alfa.J.Obj(new object[] { "ok", true, "report", Raporlar.WorkPeriod(T, L(wp["id"])) }));
+                Hub.Publish(T.Code, "workperiod", Alfa.J.Obj("open", false));
+                res.Json(200, Alfa.J.Obj("ok", true, "report", Raporlar.WorkPeriod(T, L(wp["id"]))));
                 return;
             }
             if (path == "/api/reports/workperiod")
@@ -373,13 +371,13 @@ namespace WebPos
             if (path == "/api/reports/periods")
             {
                 se.Need("reports", "raporlar");
-                res.Json(200, Alfa.J.Obj(new object[] { "periods", T.All("SELECT * FROM work_periods ORDER BY id DESC LIMIT 60").Cast<object>().ToList() }));
+                res.Json(200, Alfa.J.Obj("periods", T.All("SELECT * FROM work_periods ORDER BY id DESC LIMIT 60").Cast<object>().ToList()));
                 return;
             }
 
             if (path.StartsWith("/api/system/")) { Sistem.Handle(se, req, res); return; }
             if (path.StartsWith("/api/admin/")) { Yonetim.Handle(se, req, res); return; }
-            res.Json(404, Alfa.J.Obj(new object[] { "error", "Bulunamadı" }));
+            res.Json(404, Alfa.J.Obj("error", "Bulunamadı"));
         }
 
         private static string Digits(string s) { string d = new string((s ?? "").Where(char.IsDigit).ToArray()); if (d.StartsWith("90") && d.Length > 10) d = d.Substring(2); if (d.StartsWith("0")) d = d.Substring(1); return d; }
@@ -411,35 +409,35 @@ namespace WebPos
             if (d.Length < 7) throw new PosError(400, "Geçersiz numara.");
             long cust = CustomerType(db);
             if (cust == 0) cust = db.Insert("INSERT INTO entity_types(name,entity_name,fields,sort) VALUES('Müşteriler','Müşteri',?,99)",
-                Alfa.J.Str(new List<object> { Alfa.J.Obj(new object[] { "name", "Telefon", "type", "phone" }), Alfa.J.Obj(new object[] { "name", "Adres", "type", "text" }), Alfa.J.Obj(new object[] { "name", "Not", "type", "text" }) }));
-            var rows = db.Get("SELECT id,name,custom FROM entities WHERE type_id=? AND REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(custom,' ',''),'-',''),'(',''),')',''),'.','') LIKE ? ORDER BY id DESC LIMIT 1", cust, "%" + d + "%");
-            long id = rows == null ? 0 : L(rows["id"]);
-            if (rows != null)
+                Alfa.J.Str(new List<object> { Alfa.J.Obj("name", "Telefon", "type", "phone"), Alfa.J.Obj("name", "Adres", "type", "text"), Alfa.J.Obj("name", "Not", "type", "text") }));
+            var row = db.Get("SELECT id,name,custom FROM entities WHERE type_id=? AND REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(custom,' ',''),'-',''),'(',''),')',''),'.','') LIKE ? ORDER BY id DESC LIMIT 1", cust, "%" + d + "%");
+            long id = row == null ? 0 : L(row["id"]);
+            if (row != null)
             {
                 // Numara kaydı varsa otomatik "Müşteri"/boş ada gerçek müşteri addı ver.
-                string currentName = S(rows["name"]).Trim();
+                string currentName = S(row["name"]).Trim();
                 if (currentName.Length == 0 || currentName.Equals("Müşteri", StringComparison.OrdinalIgnoreCase) || currentName.Equals("Musteri", StringComparison.OrdinalIgnoreCase))
                 {
                     string autoName = AutoCustomerName(d);
                     db.Run("UPDATE entities SET name=? WHERE id=?", autoName, id);
-                    rows["name"] = autoName;
+                    row["name"] = autoName;
                 }
             }
-            if (rows == null)
+            if (row == null)
             {
                 string autoName = AutoCustomerName(d);
-                id = db.Insert("INSERT INTO entities(type_id,name,custom,created_at) VALUES(?,?,?,?)", cust, autoName, Alfa.J.Str(Alfa.J.Obj(new object[] { "Telefon", DisplayPhone(d), "Adres", "", "Not", "Caller ID: " + Alfa.J.Clip(device, 60) })), Schema.Now());
-                rows = db.Get("SELECT id,name,custom FROM entities WHERE id=?", id);
+                id = db.Insert("INSERT INTO entities(type_id,name,custom,created_at) VALUES(?,?,?,?)", cust, autoName, Alfa.J.Str(Alfa.J.Obj("Telefon", DisplayPhone(d), "Adres", "", "Not", "Caller ID: " + Alfa.J.Clip(device, 60))), Schema.Now());
+                row = db.Get("SELECT id,name,custom FROM entities WHERE id=?", id);
             }
             // pos.exe Caller ID mantığı: cihaza özel event data + canlı CID uyarısı.
             // İsim arama sonucu listede görünür; cihazdaki gerçek görüşmede de müşteri otomatik bulunup hareket açılır.
             db.Insert("INSERT INTO calls(phone,entity_id,date,device) VALUES(?,?,?,?)", d, id, Schema.Now(), Alfa.J.Clip(device, 60));
-            string liveName = rows == null ? AutoCustomerName(d) : S(rows["name"]);
+            string liveName = row == null ? AutoCustomerName(d) : S(row["name"]);
             if (string.IsNullOrWhiteSpace(liveName)) liveName = AutoCustomerName(d);
             string livePhone = DisplayPhone(d);
             string displayName = liveName + " • " + livePhone;
-            var payload = Alfa.J.Obj(new object[] { "phone", d, "phoneDisplay", livePhone, "displayName", displayName, "date", Schema.Now(), "customer", rows == null ? null : Alfa.J.Obj(new object[] { "id", id, "name", liveName, "phone", livePhone, "custom", Alfa.J.Parse(S(rows["custom"])) }) });
-            if (rows != null)
+            var payload = Alfa.J.Obj("phone", d, "phoneDisplay", livePhone, "displayName", displayName, "date", Schema.Now(), "customer", row == null ? null : Alfa.J.Obj("id", id, "name", liveName, "phone", livePhone, "custom", Alfa.J.Parse(S(row["custom"]))));
+            if (row != null)
             {
                 var last = db.All("SELECT t.id,t.number,t.date,t.total FROM tickets t JOIN ticket_entities te ON te.ticket_id=t.id WHERE te.entity_id=? ORDER BY t.id DESC LIMIT 5", id);
                 payload["lastTickets"] = last.Cast<object>().ToList();
@@ -448,14 +446,14 @@ namespace WebPos
             if (Kural.HasRules(db))
             {
                 var rctx = new RuleCtx { Db = db };
-                try { Kural.Fire(rctx, "DeviceEventGenerated", Alfa.J.Obj(new object[] { "DeviceName", CidDeviceName(db), "EventName", "CID_Event", "EventData", d, "DeviceInfo", device })); }
+                try { Kural.Fire(rctx, "DeviceEventGenerated", Alfa.J.Obj("DeviceName", CidDeviceName(db), "EventName", "CID_Event", "EventData", d, "DeviceInfo", device)); }
                 catch (Exception e) { rctx.Log.Add("hata: " + e.Message); }
                 if (rctx.Ui.Count > 0) payload["ui"] = rctx.Ui;
                 if (rctx.TasksChanged) payload["tasks"] = true;
                 if (rctx.Log.Count > 0) Alfa.Log.Write("[callerid] " + string.Join(" | ", rctx.Log));
             }
             Hub.Publish(db.Code, "call", payload);
-            return Alfa.J.Obj(new object[] { "ok", true, "known", rows != null, "customerId", id, "customerName", liveName, "phone", livePhone, "displayName", displayName });
+            return Alfa.J.Obj("ok", true, "known", row != null, "customerId", id, "customerName", liveName, "phone", livePhone, "displayName", displayName);
         }
 
         public static long CustomerType(TenantDb db)
@@ -468,11 +466,8 @@ namespace WebPos
 
         private static Dictionary<string, object> Me(Session s)
         {
-            return Alfa.J.Obj(new object[]
-            {
-                "id", s.UserId, "name", s.UserName, "role", s.RoleName, "roleId", s.RoleId, "admin", s.Admin,
-                "perms", (s.Admin ? Seed.AllPerms.Split(',').ToList() : s.Perms.ToList()).Cast<object>().ToList()
-            });
+            return Alfa.J.Obj("id", s.UserId, "name", s.UserName, "role", s.RoleName, "roleId", s.RoleId, "admin", s.Admin,
+                "perms", (s.Admin ? Seed.AllPerms.Split(',').ToList() : s.Perms.ToList()).Cast<object>().ToList());
         }
 
         private static Dictionary<string, object> Bootstrap(Session s)
@@ -490,9 +485,7 @@ namespace WebPos
             foreach (Dictionary<string, object> menu in T.All("SELECT * FROM screen_menus"))
             {
                 var cats = T.All("SELECT * FROM sm_categories WHERE menu_id=? ORDER BY sort,id", menu["id"]);
-                var catsObj = cats.Select(c => (object)Alfa.J.Obj(new object[]
-                {
-                    "id", L(c["id"]), "name", S(c["name"]), "color", S(c["color"]),
+                var catsObj = cats.Select(c => (object)Alfa.J.Obj("id", L(c["id"]), "name", S(c["name"]), "color", S(c["color"]),
                     "items", T.All("SELECT * FROM sm_items WHERE category_id=? ORDER BY sort,id", c["id"])
                         .Where(i => items.ContainsKey(L(i["menu_item_id"])))
                         .Select(i =>
@@ -504,47 +497,34 @@ namespace WebPos
                             portions.TryGetValue(mid, out ports);
                             var groupIds = maps.Where(mp => L(mp["menu_item_id"]) == mid || (L(mp["menu_item_id"]) == 0 && (S(mp["group_code"]) == "" || S(mp["group_code"]) == gc)))
                                 .Select(mp => (object)L(mp["group_id"])).Distinct().ToList();
-                            return (object)Alfa.J.Obj(new object[]
-                            {
-                                "menuItemId", mid, "name", S(i["name"]).Length > 0 ? S(i["name"]) : S(m["name"]),
+                            return (object)Alfa.J.Obj("menuItemId", mid, "name", S(i["name"]).Length > 0 ? S(i["name"]) : S(m["name"]),
                                 "color", S(i["color"]), "groupCode", gc,
-                                "portions", (ports ?? new List<Dictionary<string, object>>()).Select(p => (object)Alfa.J.Obj(new object[]
-                                {
-                                    "name", S(p["name"]), "price", D(p["price"]),
-                                    "prices", ((Func<Dictionary<string, object>>)(() => { List<Dictionary<string, object>> ps; tagPrices.TryGetValue(L(p["id"]), out ps); var o = new Dictionary<string, object>(); if (ps != null) foreach (Dictionary<string, object> q in ps) o[S(q["price_tag"])] = D(q["price"]); return o; }))()
-                                })).ToList(),
-                                "tagGroups", groupIds
-                            });
-                        }).ToList()
-                })).ToList();
-                menus[S(menu["id"])] = Alfa.J.Obj(new object[] { "id", L(menu["id"]), "name", S(menu["name"]), "categories", catsObj });
+                                "portions", (ports ?? new List<Dictionary<string, object>>()).Select(p => (object)Alfa.J.Obj("name", S(p["name"]), "price", D(p["price"]),
+                                    "prices", ((Func<Dictionary<string, object>>)(() => { List<Dictionary<string, object>> ps; tagPrices.TryGetValue(L(p["id"]), out ps); var o = new Dictionary<string, object>(); if (ps != null) foreach (Dictionary<string, object> q in ps) o[S(q["price_tag"])] = D(q["price"]); return o; }))())).ToList(),
+                                "tagGroups", groupIds);
+                        }).ToList())).ToList();
+                menus[S(menu["id"])] = Alfa.J.Obj("id", L(menu["id"]), "name", S(menu["name"]), "categories", catsObj);
             }
 
             Dictionary<string, object> period = T.Get("SELECT id,start_at,start_by FROM work_periods WHERE end_at IS NULL ORDER BY id DESC LIMIT 1");
-            return Alfa.J.Obj(new object[]
-            {
-                "settings", Alfa.J.Obj(new object[] { "name", T.Setting("name", ""), "currency", T.Setting("currency", "₺"), "receiptFooter", T.Setting("receipt_footer", ""), "receiptHeader", T.Setting("receipt_header", "") }),
+            return Alfa.J.Obj("settings", Alfa.J.Obj("name", T.Setting("name", ""), "currency", T.Setting("currency", "₺"), "receiptFooter", T.Setting("receipt_footer", ""), "receiptHeader", T.Setting("receipt_header", "")),
                 "me", Me(s), "version", Version,
                 "defaultPin", s.Admin && T.Get("SELECT id FROM users WHERE id=? AND pin='1234'", s.UserId) != null,
                 "departments", Q("SELECT id,name,ticket_type_id AS ticketTypeId,IFNULL(price_tag,'') AS priceTag,IFNULL(screen_menu_id,0) AS screenMenuId FROM departments ORDER BY sort,id"),
                 "states", Q("SELECT group_name AS g,name,state_type AS type,color FROM states"),
                 "commands", Kural.Commands(T), "hasRules", Kural.HasRules(T), "sambaMode", Kural.SambaMode(T),
-                "ticketTypes", T.All("SELECT * FROM ticket_types ORDER BY sort,id").Select(t => (object)Alfa.J.Obj(new object[] { "id", L(t["id"]), "name", S(t["name"]), "menuId", L(t["screen_menu_id"]), "entityTypes", S(t["entity_types"]).Split(',').Where(x => x.Trim().Length > 0).Select(x => (object)long.Parse(x.Trim())).ToList() })).ToList(),
-                "entityTypes", T.All("SELECT * FROM entity_types ORDER BY sort,id").Select(e => (object)Alfa.J.Obj(new object[] { "id", L(e["id"]), "name", S(e["name"]), "entityName", S(e["entity_name"]), "fields", Alfa.J.Parse(S(e["fields"]) == "" ? "[]" : S(e["fields"])) })).ToList(),
-                "screens", T.All("SELECT * FROM entity_screens ORDER BY sort,id").Select(x => (object)Alfa.J.Obj(new object[] { "id", L(x["id"]), "name", S(x["name"]), "typeId", L(x["type_id"]), "ticketTypeId", L(x["ticket_type_id"]), "mode", S(x["mode"]), "columns", L(x["columns"]), "departments", S(x.ContainsKey("departments") ? x["departments"] : "").Split(',').Where(v => v.Trim().Length > 0).Select(v => (object)long.Parse(v.Trim())).ToList() })).ToList(),
+                "ticketTypes", T.All("SELECT * FROM ticket_types ORDER BY sort,id").Select(t => (object)Alfa.J.Obj("id", L(t["id"]), "name", S(t["name"]), "menuId", L(t["screen_menu_id"]), "entityTypes", S(t["entity_types"]).Split(',').Where(x => x.Trim().Length > 0).Select(x => (object)long.Parse(x.Trim())).ToList())).ToList(),
+                "entityTypes", T.All("SELECT * FROM entity_types ORDER BY sort,id").Select(e => (object)Alfa.J.Obj("id", L(e["id"]), "name", S(e["name"]), "entityName", S(e["entity_name"]), "fields", Alfa.J.Parse(S(e["fields"]) == "" ? "[]" : S(e["fields"])))).ToList(),
+                "screens", T.All("SELECT * FROM entity_screens ORDER BY sort,id").Select(x => (object)Alfa.J.Obj("id", L(x["id"]), "name", S(x["name"]), "typeId", L(x["type_id"]), "ticketTypeId", L(x["ticket_type_id"]), "mode", S(x["mode"]), "columns", L(x["columns"]), "departments", S(x.ContainsKey("departments") ? x["departments"] : "").Split(',').Where(v => v.Trim().Length > 0).Select(v => (object)long.Parse(v.Trim())).ToList())).ToList(),
                 "menus", menus,
-                "tagGroups", groups.Select(g => (object)Alfa.J.Obj(new object[]
-                {
-                    "id", L(g["id"]), "name", S(g["name"]), "min", L(g["min_sel"]), "max", L(g["max_sel"]), "free", L(g["free_tagging"]) == 1,
-                    "tags", tags.Where(x => L(x["group_id"]) == L(g["id"])).Select(x => (object)Alfa.J.Obj(new object[] { "name", S(x["name"]), "price", D(x["price"]) })).ToList()
-                })).ToList(),
+                "tagGroups", groups.Select(g => (object)Alfa.J.Obj("id", L(g["id"]), "name", S(g["name"]), "min", L(g["min_sel"]), "max", L(g["max_sel"]), "free", L(g["free_tagging"]) == 1,
+                    "tags", tags.Where(x => L(x["group_id"]) == L(g["id"])).Select(x => (object)Alfa.J.Obj("name", S(x["name"]), "price", D(x["price"]))).ToList())).ToList(),
                 "ticketTagGroups", Q("SELECT id,name,kind,tags FROM ticket_tag_groups ORDER BY sort,id"),
                 "calcTypes", Q("SELECT id,name,method,amount,decrease,perm FROM calc_types ORDER BY sort,id"),
                 "calcSelectors", Q("SELECT id,name,header,calc_types AS calcTypes FROM calc_selectors ORDER BY sort,id"),
                 "paymentTypes", Q("SELECT id,name,color,is_cash AS isCash,account_entity AS accountEntity FROM payment_types WHERE active=1 ORDER BY sort,id"),
-                "printing", Alfa.J.Obj(new object[] { "bill", Yazici.BillPrinterId(T) > 0, "receipt", T.Setting("print_receipt", "") == "1" }),
-                "workPeriod", period == null ? null : Alfa.J.Obj(new object[] { "id", L(period["id"]), "start", S(period["start_at"]), "by", S(period["start_by"]) })
-            });
+                "printing", Alfa.J.Obj("bill", Yazici.BillPrinterId(T) > 0, "receipt", T.Setting("print_receipt", "") == "1"),
+                "workPeriod", period == null ? null : Alfa.J.Obj("id", L(period["id"]), "start", S(period["start_at"]), "by", S(period["start_by"])));
         }
 
         private static void Static(Alfa.Res res, string rel)
