@@ -92,7 +92,7 @@ namespace WebPos
                 primary = delegate
                 {
                     // A failing branch sets bad and returns a placeholder so parsing can continue.
-                    // Line 183 then discards the result.
+                    // The check after parsing then discards the result.
                     if (p >= toks.Count) { bad = true; return ""; }
                     Tok t = toks[p++];
                     if (t.T == 's' || t.T == 'n') return t.V;

@@ -33,7 +33,7 @@ namespace WebPos
 
         private static List<Dictionary<string, object>> Raw(TenantDb db, string tbl)
         {
-            var rows = db.All("SELECT data FROM samba_cfg WHERE tbl=? ORDER BY id", (object)tbl);
+            var rows = db.All("SELECT data FROM samba_cfg WHERE tbl=? ORDER BY id", tbl);
             return rows.Select(r => J.DD(J.Parse(Convert.ToString(r["data"])))).ToList();
         }
 
@@ -121,7 +121,7 @@ namespace WebPos
 
         private static string Lower(string s)
         {
-            return (s ?? "").ToLower(new CultureInfo("tr-TR"));
+            return (s ?? "").ToLower(Tr);
         }
 
         // ---------- veri ----------

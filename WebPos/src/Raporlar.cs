@@ -19,7 +19,7 @@ namespace WebPos
         /// </summary>
         static long L(object o) { return o == null ? 0 : Convert.ToInt64(o, CultureInfo.InvariantCulture); }
         static double D(object o) { return o == null ? 0 : Convert.ToDouble(o, CultureInfo.InvariantCulture); }
-        static string S(object o) { return o == null ? "" : (string)Convert.ToString(o, CultureInfo.InvariantCulture); }
+        static string S(object o) { return o == null ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
         /// <summary>
         /// Rounds halves away from zero (2.345 becomes 2.35) rather than the default banker's
         /// rounding (2.34), so report totals follow the usual money rounding.

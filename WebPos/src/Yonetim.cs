@@ -151,7 +151,7 @@ namespace WebPos {
     /// concatenated into SQL, so a column must be listed here before the client can read or write
     /// it.
     /// </summary>
-    static readonly System.Collections.Generic.Dictionary<string, string[]> Tables = new System.Collections.Generic.Dictionary<string, string[]> {
+    static readonly Dictionary<string, string[]> Tables = new Dictionary<string, string[]> {
       { "menu_items", new[] { "name", "group_code", "barcode", "tag", "active" } },
       { "portions", new[] { "menu_item_id", "name", "price", "multiplier", "sort" } },
       { "screen_menus", new[] { "name" } },
@@ -298,8 +298,8 @@ namespace WebPos {
         // Invalid entries are skipped silently: a bad id, or a price that is negative or
         // non-finite. Only applied entries are counted in n.
         T.Tx(() => { foreach (var c in list) { long pid = N(c, "portion_id"); double p = J.Num(c, "price"); string tag = J.Clip(J.S(c, "tag"), 100);
-            // Prices are rounded to 2 decimals, so 12.345 is stored as 12.35 under .NET
-            // banker's-free Math.Round default of to-even, giving 12.34.
+            // Prices are rounded to 2 decimals with Math.Round's default (to even), so 12.345 is
+            // stored as 12.34.
             if (pid > 0 && J.Finite(p) && p >= 0) { p = Math.Round(p, 2);
               if (tag.Length == 0) T.Run("UPDATE portions SET price=? WHERE id=?", p, pid);
               else T.Upsert("portion_prices", new[] { "portion_id", "price_tag" }, new[] { "portion_id", "price_tag", "price" }, pid, tag, p);
@@ -419,7 +419,7 @@ namespace WebPos {
         return;
       }
       if (path == "/api/admin/lan") { res.Json(200, J.Obj("urls", Sistem.LanUrls(App.Port).Cast<object>().ToList())); return; }   /* tablet adresleri */
-      if (path == "/api/admin/import" && req.Method == "POST") {    /* eski Sambapos'tan geçiş: XML'den menü/masalar/garsonlar */
+      if (path == "/api/admin/import" && req.Method == "POST") {    /* eski Sambapos'tan geçiş: JSON paketinden menü/masalar/garsonlar */
         // The import body limit is 128 MiB, much larger than the default.
         res.Json(200, Aktarma.Import(s, req.JsonBody(128 * 1024 * 1024)));
         return;
