@@ -9,7 +9,7 @@ using WebPos;
 using Xunit;
 using static Sunucu;
 
-// V1, V3, V4, W14, W23: aktarım aracı, içe/dışa aktarma, geri yükleme, özel raporlar ve pano.
+// Aktarım aracı, içe/dışa aktarma, geri yükleme, özel raporlar ve pano.
 [Collection("sunucu")]
 public class AktarmaTests
 {
@@ -26,7 +26,7 @@ public class AktarmaTests
     }
 
     [Fact]
-    public void V1_JsonPaketiDosyaya()
+    public void JsonPaketiDosyaya()
     {
         string a = Path.GetTempFileName(), b = Path.GetTempFileName();
         Assert.Contains("Dosyaya yazıldı", Arac("/json:paket.json /sessiz /dosya:" + a));
@@ -42,7 +42,7 @@ public class AktarmaTests
     }
 
     [Fact]
-    public void V3_SunucuyaGonderme()
+    public void SunucuyaGonderme()
     {
         Tenants.Create("aktar", "Aktar", false);
         string o = Arac("/json:paket.json /sessiz /adres:http://127.0.0.1:" + S.Port + " /isletme:aktar", "1234");
@@ -63,7 +63,7 @@ public class AktarmaTests
     }
 
     [Fact]
-    public void V4_YedekDosyasiDenetimleri()
+    public void YedekDosyasiDenetimleri()
     {
         string txt = Path.GetTempFileName(), zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
         using (var z = ZipFile.Open(zip, ZipArchiveMode.Create)) { z.CreateEntry("a.bak"); z.CreateEntry("b.bak"); }
@@ -74,9 +74,9 @@ public class AktarmaTests
     }
 
     [Fact]
-    public void W23_DisaAktarGeriAlVeGecmis()
+    public void DisaAktarGeriAlVeGecmis()
     {
-        string c = "w23", tok = S.Isletme(c);
+        string c = "yedek", tok = S.Isletme(c);
         S.Ok(S.Post("/api/admin/automation/template", O("name", "hesapyaz"), tok));
         S.Ok(S.Post("/api/admin/import", O("package", Paket()), tok));
         Assert.Equal(409, S.Post("/api/admin/import", O("package", Paket()), tok).Status);
@@ -123,9 +123,9 @@ public class AktarmaTests
     }
 
     [Fact]
-    public void W14_OzelRaporPanoVeKuralEtiketi()
+    public void OzelRaporPanoVeKuralEtiketi()
     {
-        string c = "w14", tok = S.Isletme(c);
+        string c = "rapor", tok = S.Isletme(c);
         S.Ok(S.Post("/api/admin/import", O("package", Paket()), tok));
         tok = S.Login(c, "1234");
         var db = Tenants.Open(c);

@@ -10,7 +10,7 @@ using WebPos;
 using Xunit;
 using static Sunucu;
 
-// W16, W17, W20: arayan kimlik (HTTP ve seri hat satırları) ve yazdırma kuyruğu.
+// Arayan kimlik (HTTP ve seri hat satırları) ve yazdırma kuyruğu.
 [Collection("sunucu")]
 public class CihazTests
 {
@@ -18,7 +18,7 @@ public class CihazTests
     public CihazTests(Sunucu s) { S = s; }
 
     [Fact]
-    public void W16_HttpArayanKimlik()
+    public void HttpArayanKimlik()
     {
         string c = "cid", tok = S.Isletme(c, true);
         string key = J.S(S.Ok(S.Get("/api/admin/settings", tok)), "callerid_key");
@@ -68,7 +68,7 @@ public class CihazTests
     }
 
     [Fact]
-    public void W20_YazdirmaKuyruguVeFisDuzeni()
+    public void YazdirmaKuyruguVeFisDuzeni()
     {
         string c = "yazici", tok = S.Isletme(c, true);
         var db = Tenants.Open(c);

@@ -6,7 +6,7 @@ using WebPos;
 using Xunit;
 using static Sunucu;
 
-// W8-W13, W15, W19: adisyon, terminal, kurallar, ekranlar, gün ve raporlar, paket, ayarlar.
+// Adisyon, terminal, kurallar, ekranlar, gün ve raporlar, paket, ayarlar.
 [Collection("sunucu")]
 public class PosTests
 {
@@ -17,7 +17,7 @@ public class PosTests
     static long Ent(string code, string name) { return Id(code, "SELECT id FROM entities WHERE name='" + name + "'"); }
 
     [Fact]
-    public void W8_Bootstrap()
+    public void Bootstrap()
     {
         string tok = S.Isletme("pos8", true);
         var b = S.Ok(S.Get("/api/bootstrap", tok));
@@ -32,7 +32,7 @@ public class PosTests
     }
 
     [Fact]
-    public void W9_AdisyonIslemleriOdemeBirlestirmeIptalListeler()
+    public void AdisyonIslemleriOdemeBirlestirmeIptalListeler()
     {
         string c = "pos9", tok = S.Isletme(c, true);
         long adana = Mi(c, "Adana Kebap"), salata = Mi(c, "Mevsim Salata"), s1 = Ent(c, "S1");
@@ -86,7 +86,7 @@ public class PosTests
     }
 
     [Fact]
-    public void W10_TerminalAkisi()
+    public void TerminalAkisi()
     {
         string c = "pos10", tok = S.Isletme(c, true);
         long salata = Mi(c, "Mevsim Salata"), s2 = Ent(c, "S2");
@@ -118,7 +118,7 @@ public class PosTests
     }
 
     [Fact]
-    public void W11_SablonKurallariTerminaldenCalisir()
+    public void SablonKurallariTerminaldenCalisir()
     {
         string c = "pos11", tok = S.Isletme(c, true);
         foreach (var n in new[] { "hesapyaz", "masarenk", "mutfak" }) S.Ok(S.Post("/api/admin/automation/template", O("name", n), tok));
@@ -143,7 +143,7 @@ public class PosTests
     }
 
     [Fact]
-    public void W12_EkranVeVarlikArama()
+    public void EkranVeVarlikArama()
     {
         string c = "pos12", tok = S.Isletme(c, true);
         Func<string, List<string>> ara = q => L(S.Ok(S.Get("/api/entities?typeId=2&q=" + Uri.EscapeDataString(q), tok))["entities"]).Select(x => J.S(x, "name")).ToList();
@@ -162,7 +162,7 @@ public class PosTests
     }
 
     [Fact]
-    public void W13_GunBasiGunSonuVeRaporlar()
+    public void GunBasiGunSonuVeRaporlar()
     {
         string c = "pos13", tok = S.Isletme(c, true);
         Assert.Equal(409, S.Post("/api/workperiod/start", null, tok).Status);
@@ -183,7 +183,7 @@ public class PosTests
     }
 
     [Fact]
-    public void W15_PaketciAtamaTeslim()
+    public void PaketciAtamaTeslim()
     {
         string c = "pos15", tok = S.Isletme(c, true);
         var ids = new[] { "Mehmet Yılmaz", "Zeynep Kaya" }.Select(n => (long)J.Num(S.Ok(S.Post("/api/tickets/save", O("departmentId", 2,
@@ -203,7 +203,7 @@ public class PosTests
     }
 
     [Fact]
-    public void W19_ProgramAyari()
+    public void ProgramAyari()
     {
         string tok = S.Isletme("pos19");
         S.Ok(S.Post("/api/settings/program", O("name", "Kasa", "value", "12"), tok));

@@ -9,7 +9,7 @@ using WebPos;
 using Xunit;
 using static Sunucu;
 
-// W1, W4-W7, W18: başlatma, web istemcisi, kurulum, işletme bilgisi, giriş ve anlık olaylar.
+// Başlatma, web istemcisi, kurulum, işletme bilgisi, giriş ve anlık olaylar.
 [Collection("sunucu")]
 public class SunucuTests
 {
@@ -17,7 +17,7 @@ public class SunucuTests
     public SunucuTests(Sunucu s) { S = s; }
 
     [Fact]
-    public void W1_IlkAcilistaRestoranKurulurVeInfoCevaplar()
+    public void IlkAcilistaRestoranKurulurVeInfoCevaplar()
     {
         var info = S.Ok(S.Get("/api/info", null));
         Assert.Equal(false, info["setup"]);
@@ -30,7 +30,7 @@ public class SunucuTests
     }
 
     [Fact]
-    public void W3_ServisBaslatmaVeDurdurma()
+    public void ServisBaslatmaVeDurdurma()
     {
         // mono-service'in yaptığı çağrılar: OnStop (SIGTERM) ve OnStart.
         var svc = new Svc();
@@ -43,7 +43,7 @@ public class SunucuTests
     }
 
     [Fact]
-    public void W4_StatikDosyalarVeYolKacisi()
+    public void StatikDosyalarVeYolKacisi()
     {
         var y = S.Get("/", null);
         Assert.Equal(200, y.Status);
@@ -59,7 +59,7 @@ public class SunucuTests
     }
 
     [Fact]
-    public void W5_KurulumAcilistanSonraReddedilir()
+    public void KurulumAcilistanSonraReddedilir()
     {
         Assert.Equal(409, S.Post("/api/setup", O("name", "X", "code", "xx", "pin", "5678"), null).Status);
         Assert.Equal(403, S.Post("/api/setup/test", O("mode", "mssql", "server", "."), null).Status);
@@ -69,7 +69,7 @@ public class SunucuTests
     }
 
     [Fact]
-    public void W7_GirisCikisVePinDegisimi()
+    public void GirisCikisVePinDegisimi()
     {
         string tok = S.Isletme("giris");
         Assert.Equal(401, S.Post("/api/login", O("tenant", "giris", "pin", "9999"), null).Status);
@@ -83,7 +83,7 @@ public class SunucuTests
     }
 
     [Fact]
-    public void W7_TekrarliHataliPinKilitler()
+    public void TekrarliHataliPinKilitler()
     {
         Tenants.Create("kilit", "Kilit", false);
         var ip = new Dictionary<string, string> { { "X-Forwarded-For", "203.0.113.7" } };
@@ -100,7 +100,7 @@ public class SunucuTests
     }
 
     [Fact]
-    public void W18_OlaylarHelloSonraAdisyon()
+    public void OlaylarHelloSonraAdisyon()
     {
         string tok = S.Isletme("olay", true);
         var r = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + S.Port + "/api/events?token=" + tok);

@@ -11,7 +11,7 @@ using WebPos;
 using Xunit;
 using static Sunucu;
 
-// W2, W21, W22, W24: başlatma seçenekleri, yönetim tabloları, otomasyon yönetimi, veritabanı ayarları.
+// Başlatma seçenekleri, yönetim tabloları, otomasyon yönetimi, veritabanı ayarları.
 [Collection("sunucu")]
 public class YonetimTests
 {
@@ -19,10 +19,10 @@ public class YonetimTests
     public YonetimTests(Sunucu s) { S = s; }
 
     [Fact]
-    public void W2_KiraciVeOrnekSecenekleri()
+    public void KiraciVeOrnekSecenekleri()
     {
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        string data = Path.Combine(Path.GetTempPath(), "webpos-w2-" + Guid.NewGuid().ToString("N"));
+        string data = Path.Combine(Path.GetTempPath(), "webpos-kiraci-" + Guid.NewGuid().ToString("N"));
         var p = Process.Start(new ProcessStartInfo("mono", "WebPos.exe /console /port:" + port + " /data:" + data + " /bind:127.0.0.1 /kiraci:lezzet-dunyasi:Lezzet /ornek")
         { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
         try
@@ -41,7 +41,7 @@ public class YonetimTests
     }
 
     [Fact]
-    public void W21_YonetimTablolari()
+    public void YonetimTablolari()
     {
         string c = "yon21", tok = S.Isletme(c);
         Func<string, object, Sunucu.Yanit> kaydet = (tb, row) => S.Post("/api/admin/save", O("table", tb, "row", row), tok);
@@ -97,7 +97,7 @@ public class YonetimTests
     }
 
     [Fact]
-    public void W22_OtomasyonYonetimiVeKuralinCalismasi()
+    public void OtomasyonYonetimiVeKuralinCalismasi()
     {
         string c = "yon22", tok = S.Isletme(c, true);
         long act = (long)J.Num(S.Ok(S.Post("/api/admin/cfg/save", O("tbl", "AppActions", "row", O("Name", "Etiket", "ActionType", "UpdateTicketTag",
@@ -135,7 +135,7 @@ public class YonetimTests
     }
 
     [Fact]
-    public void W24_VeritabaniAyarlari()
+    public void VeritabaniAyarlari()
     {
         string tok = S.Isletme("yon24"), once = J.S(S.Ok(S.Get("/api/system/db", tok)), "describe");
         Assert.StartsWith("SQLite ", once);
