@@ -93,19 +93,19 @@ public static class Paket {
         foreach (var k in ts) {
             List<Dictionary<string, object>> lst;
             ents.TryGetValue(L(k["id"]), out lst); lst = lst ?? new List<Dictionary<string, object>>();
-            Dictionary<string, object> ctEnt = lst.FirstOrDefault(e => L(e["type_id"]) == custId);
+            Dictionary<string, object> custEnt = lst.FirstOrDefault(e => L(e["type_id"]) == custId);
             // Only a courier entity with a positive id counts as assigned, matching the check in
             // OnSave.
             Dictionary<string, object> courier = lst.FirstOrDefault(e => courierTypeId > 0 && L(e["type_id"]) == courierTypeId && L(e["entity_id"]) > 0);
-            Dictionary<string, object> cc = ctEnt == null ? new Dictionary<string, object>() : Cust(S(ctEnt["custom"]));
+            Dictionary<string, object> cc = custEnt == null ? new Dictionary<string, object>() : Cust(S(custEnt["custom"]));
             // "since" falls back to the ticket date when the Paket state has no time stamp.
             var stl = J.LL(J.Parse(S(k["states"]).Length > 0 ? S(k["states"]) : "[]")).Select(J.DD).FirstOrDefault(x => J.S(x, "s") == StateName);
             Dictionary<string, string> tg = Tags(S(k["tags"]));
             Dictionary<string, object> o = J.Obj(
                 "id", L(k["id"]), "number", L(k["number"]), "date", S(k["date"]), "lastOrder", S(k["last_order_date"]), "user", S(k["last_modified_user"]),
                 "total", D(k["total"]), "remaining", D(k["remaining"]), "note", S(k["note"]),
-                "customer", ctEnt == null ? null : J.Obj(
-                    "id", L(ctEnt["entity_id"]), "name", S(ctEnt["name"]),
+                "customer", custEnt == null ? null : J.Obj(
+                    "id", L(custEnt["entity_id"]), "name", S(custEnt["name"]),
                     "phone", Field(cc, "tel"), "address", tg.ContainsKey("Adres") ? tg["Adres"] : Field(cc, "adres|address"), "note", Field(cc, "^not")),
                 "payment", tg.ContainsKey("Ödeme") ? tg["Ödeme"] : "",
                 "courier", courier == null ? null : J.Obj("id", L(courier["entity_id"]), "name", S(courier["name"])),
