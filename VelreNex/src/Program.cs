@@ -136,8 +136,7 @@ namespace VelreNex {
                 // FilterCustomers may already have run inside ChooseImport. A second pass only
                 // keeps rows that are already kept, so running it twice has no further effect.
                 if (!Convert.ToBoolean(pkg["includeCustomers"], System.Globalization.CultureInfo.InvariantCulture)) FilterCustomers(pkg);
-                string json;
-                json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 100 }.Serialize(pkg);
+                string json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 100 }.Serialize(pkg);
                 string dosya;
                 if (opts.TryGetValue("dosya", out dosya)) {
                     // An empty "dosya" value falls back to a default file name. The file is
